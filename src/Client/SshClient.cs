@@ -148,7 +148,7 @@ public sealed class SshClient : IAsyncDisposable
                 _transport.SessionId,
                 _transport.ActiveAlgorithms,
                 _authenticatedUsername,
-                IsAuthenticated: false);
+                isAuthenticated: false);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -322,7 +322,7 @@ public sealed class SshClient : IAsyncDisposable
                     _transport.SessionId,
                     _transport.ActiveAlgorithms,
                     _authenticatedUsername,
-                    IsAuthenticated: true);
+                    isAuthenticated: true);
 
                 return true;
             }

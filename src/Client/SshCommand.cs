@@ -187,17 +187,15 @@ public sealed class SshCommand : IAsyncDisposable
 
     private async ValueTask WaitForExitAsync(CancellationToken ct)
     {
-        // Poll for completion
-        while (!ExitStatus.HasValue)
+        // Poll for completion: the exit status may come before the last output, so wait for EOF as well
+        while (true)
         {
             ct.ThrowIfCancellationRequested();
 
-            // Check channel state - if closed or EOF received, command might be done
+            // Done once the channel is closed, or EOF and the exit status have both arrived
             var state = _channel.State;
-            if (state == SshChannelState.Closed || state == SshChannelState.EofReceived)
+            if (state == SshChannelState.Closed || (state == SshChannelState.EofReceived && ExitStatus.HasValue))
             {
-                // Give a little time for exit status to arrive
-                await Task.Delay(100, ct).ConfigureAwait(false);
                 break;
             }
 

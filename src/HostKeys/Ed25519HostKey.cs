@@ -1,5 +1,7 @@
 using System.Security.Cryptography;
+using ZaltaBex.Core.Authentication;
 using ZaltaBex.Cryptography;
+using ZaltaBex.Primitives;
 
 namespace ZaltaBex.HostKeys;
 
@@ -86,18 +88,7 @@ public sealed class Ed25519HostKey : IHostKeyAlgorithm
         if (sigData.Length != 64)
             throw new ArgumentException($"Invalid Ed25519 signature length: {sigData.Length}, expected 64");
 
-        try
-        {
-            using var ed25519 = AsymmetricAlgorithm.Create("Ed25519");
-            if (ed25519 == null)
-                throw new NotSupportedException("Ed25519 algorithm not available on this platform");
-
-            throw new NotSupportedException("Ed25519 signature verification requires additional implementation. This will be completed in a future update.");
-        }
-        catch (Exception ex) when (!(ex is NotSupportedException))
-        {
-            throw new InvalidOperationException("Failed to verify Ed25519 signature", ex);
-        }
+        return Ed25519Operations.Verify(_publicKey, data, sigData);
     }
 
     public byte[] Sign(ReadOnlySpan<byte> data)
@@ -105,7 +96,15 @@ public sealed class Ed25519HostKey : IHostKeyAlgorithm
         if (_privateKey == null || _publicKey == null)
             throw new InvalidOperationException("Private key not loaded");
 
-        throw new NotSupportedException("Ed25519 signing requires additional implementation. This will be completed in a future update.");
+        var signature = Ed25519Operations.Sign(_privateKey, _publicKey, data);
+
+        // Write SSH format: string "ssh-ed25519", string signature
+        var blob = new byte[4 + 11 + 4 + 64];
+        var writer = new SshDataWriter(blob);
+        writer.WriteString("ssh-ed25519");
+        writer.WriteString(signature);
+
+        return writer.ToArray();
     }
 
     public string GetFingerprint(FingerprintType type = FingerprintType.Sha256)

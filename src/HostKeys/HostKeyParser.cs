@@ -1,4 +1,5 @@
 using ZaltaBex.Cryptography;
+using ZaltaBex.Primitives;
 
 namespace ZaltaBex.HostKeys;
 
@@ -35,6 +36,9 @@ public static class HostKeyParser
             case "ecdsa-sha2-nistp384":
                 hostKey = new EcdsaNistp384HostKey();
                 break;
+            case "ecdsa-sha2-nistp521":
+                hostKey = new EcdsaNistp521HostKey();
+                break;
             case "ssh-ed25519":
                 hostKey = new Ed25519HostKey();
                 break;
@@ -62,6 +66,8 @@ public static class HostKeyParser
                 return new EcdsaNistp256HostKey();
             case "ecdsa-sha2-nistp384":
                 return new EcdsaNistp384HostKey();
+            case "ecdsa-sha2-nistp521":
+                return new EcdsaNistp521HostKey();
             case "ssh-ed25519":
                 return new Ed25519HostKey();
             default:
@@ -88,6 +94,7 @@ public static class HostKeyParser
             "ssh-rsa" => true,
             "ecdsa-sha2-nistp256" => true,
             "ecdsa-sha2-nistp384" => true,
+            "ecdsa-sha2-nistp521" => true,
             "ssh-ed25519" => true,
             _ => false
         };
@@ -103,6 +110,7 @@ public static class HostKeyParser
             "ssh-rsa" => new[] { "rsa-sha2-512", "rsa-sha2-256" },
             "ecdsa-sha2-nistp256" => new[] { "ecdsa-sha2-nistp256" },
             "ecdsa-sha2-nistp384" => new[] { "ecdsa-sha2-nistp384" },
+            "ecdsa-sha2-nistp521" => new[] { "ecdsa-sha2-nistp521" },
             "ssh-ed25519" => new[] { "ssh-ed25519" },
             _ => Array.Empty<string>()
         };

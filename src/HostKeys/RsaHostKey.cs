@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Numerics;
 using System.Security.Cryptography;
 using ZaltaBex.Cryptography;
+using ZaltaBex.Primitives;
 
 namespace ZaltaBex.HostKeys;
 

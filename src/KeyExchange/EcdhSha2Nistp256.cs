@@ -76,11 +76,7 @@ public sealed class EcdhSha2Nistp256 : IKeyExchangeAlgorithm
 
         using var peerEcdh = ECDiffieHellman.Create(peerParams);
 
-        var sharedSecretRaw = _ecdh.DeriveKeyFromHash(
-            peerEcdh.PublicKey,
-            new HashAlgorithmName("SHA256"),
-            null,
-            null);
+        var sharedSecretRaw = _ecdh.DeriveRawSecretAgreement(peerEcdh.PublicKey);
 
         var sharedSecret = sharedSecretRaw;
 
@@ -99,7 +95,7 @@ public sealed class EcdhSha2Nistp256 : IKeyExchangeAlgorithm
             throw new CryptographicException("Shared secret is zero");
 
         // SSH ECDH shared secret is mpint (arbitrary precision integer)
-        // The DeriveKeyFromHash returns big-endian, but BigInteger uses little-endian
+        // DeriveRawSecretAgreement returns big-endian, but BigInteger uses little-endian
         // So we need to reverse the bytes before converting
         var sharedSecretReversed = (byte[])sharedSecret.Clone();
         Array.Reverse(sharedSecretReversed);

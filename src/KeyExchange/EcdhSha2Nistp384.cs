@@ -71,7 +71,7 @@ public sealed class EcdhSha2Nistp384 : IKeyExchangeAlgorithm
         };
 
         using var peerEcdh = ECDiffieHellman.Create(peerParams);
-        var sharedSecret = _ecdh.DeriveKeyFromHash(peerEcdh.PublicKey, new HashAlgorithmName("SHA384"));
+        var sharedSecret = _ecdh.DeriveRawSecretAgreement(peerEcdh.PublicKey);
 
         // Validate: reject shared secret if all zeros
         bool allZero = true;

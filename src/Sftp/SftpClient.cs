@@ -134,9 +134,9 @@ public sealed class SftpClient : IAsyncDisposable
         bool canRead = (access & FileAccess.Read) != 0;
         bool canWrite = (access & FileAccess.Write) != 0;
 
-        // For read access, get initial file size
+        // Get the initial file size (also for write access: Length, Seek from End and Append need it)
         long initialLength = 0;
-        if (canRead && mode != FileMode.Truncate && mode != FileMode.CreateNew)
+        if (mode != FileMode.Truncate && mode != FileMode.CreateNew)
         {
             try
             {
@@ -152,7 +152,9 @@ public sealed class SftpClient : IAsyncDisposable
             }
         }
 
-        return new SftpFileStream(_operations, handle, canRead, canWrite, initialLength, DefaultBufferSize);
+        var stream = new SftpFileStream(_operations, handle, canRead, canWrite, initialLength, DefaultBufferSize);
+        stream.Position = mode == FileMode.Append ? initialLength : 0; // Append writes at the end
+        return stream;
     }
 
     /// <summary>
@@ -902,6 +904,7 @@ public sealed class SftpClient : IAsyncDisposable
 
             await CopyWithProgressAsync(remoteStream, localStream, transferSize, fileName,
                 progress, ct, startOffset, options.BufferSize).ConfigureAwait(false);
+            await localStream.FlushAsync(ct).ConfigureAwait(false); // a later flush would change the times set below
 
             // Preserve timestamps if requested
             if (options.PreserveTimestamps)
@@ -980,7 +983,7 @@ public sealed class SftpClient : IAsyncDisposable
         // Open/create remote file using low-level API
         var flags = startOffset > 0
             ? SftpOpenFlags.Write | SftpOpenFlags.Append  // Resume: don't truncate
-            : SftpOpenFlags.Write | SftpOpenFlags.Create | SftpOpenFlags.Truncate;  // New upload
+            : SftpOpenFlags.Write | SftpOpenFlags.Create | (options.Overwrite ? SftpOpenFlags.Truncate : SftpOpenFlags.Exclusive);  // New upload
         var handle = await _operations.OpenAsync(remotePath, flags, null, ct).ConfigureAwait(false);
 
         try
@@ -1175,7 +1178,8 @@ public sealed class SftpClient : IAsyncDisposable
 
             if (needUpload)
             {
-                await UploadFileAsync(localPath, remotePath, progress, ct).ConfigureAwait(false);
+                // Keep the local modification time, which the next sync compares
+                await UploadFileAsync(localPath, remotePath, new SftpTransferOptions { PreserveTimestamps = true }, progress, ct).ConfigureAwait(false);
             }
 
             remoteFiles.Remove(fileName);

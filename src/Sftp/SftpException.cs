@@ -21,7 +21,7 @@ public class SftpException : Exception
     /// <summary>
     /// Gets the error message from the server, if available.
     /// </summary>
-    public string ServerMessage { get; }
+    public string? ServerMessage { get; }
 
     /// <summary>
     /// Initializes a new instance of the SftpException class with a specified error message.

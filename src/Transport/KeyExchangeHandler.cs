@@ -65,9 +65,10 @@ internal sealed class KeyExchangeHandler
         byte[] kexInitPayload;
 
         // Determine message type based on algorithm family
-        if (negotiated.KeyExchange.StartsWith("ecdh-", StringComparison.Ordinal) ||
+        bool isEcdh = negotiated.KeyExchange.StartsWith("ecdh-", StringComparison.Ordinal) ||
             negotiated.KeyExchange.StartsWith("curve25519-", StringComparison.Ordinal) ||
-            negotiated.KeyExchange.StartsWith("curve448-", StringComparison.Ordinal))
+            negotiated.KeyExchange.StartsWith("curve448-", StringComparison.Ordinal);
+        if (isEcdh)
         {
             kexInitPayload = BuildKexEcdhInit(clientExchangeValue);
         }
@@ -89,7 +90,7 @@ internal sealed class KeyExchangeHandler
                 SshDisconnectReason.ProtocolError);
         }
 
-        (byte[] serverHostKey, byte[] serverExchangeValue, byte[] signature) = ParseKexReply(replyPacket.Payload.Span);
+        (byte[] serverHostKey, byte[] serverExchangeValue, byte[] signature) = ParseKexReply(replyPacket.Payload.Span, isEcdh);
 
         // 7. Create host key algorithm and verify
         using IHostKeyAlgorithm hostKeyAlgorithm = _registry.CreateHostKey(negotiated.HostKey);
@@ -210,12 +211,14 @@ internal sealed class KeyExchangeHandler
     }
 
     private static (byte[] serverHostKey, byte[] serverExchangeValue, byte[] signature) ParseKexReply(
-        ReadOnlySpan<byte> payload)
+        ReadOnlySpan<byte> payload, bool isEcdh)
     {
         SshDataReader reader = new(payload);
         reader.ReadByte(); // message type already checked
         byte[] serverHostKey = reader.ReadStringAsSpan().ToArray();
-        byte[] serverExchangeValue = reader.ReadStringAsSpan().ToArray();
+        // Q_S (ECDH) is a string whose content is the point; f (DH) is an mpint, kept encoded with its length as the DH classes read it
+        ReadOnlySpan<byte> exchangeValue = reader.ReadStringAsSpan();
+        byte[] serverExchangeValue = isEcdh ? exchangeValue.ToArray() : SshBinaryHelpers.EncodeString(exchangeValue);
         byte[] signature = reader.ReadStringAsSpan().ToArray();
         return (serverHostKey, serverExchangeValue, signature);
     }

@@ -118,6 +118,8 @@ internal sealed class SshPacketDecoder : IDisposable
         bool isChaCha20 = _cipher is ZaltaBex.Ciphers.ChaCha20Poly1305Cipher;
         int macSize = _mac?.DigestSize ?? 0;
         int tagSize = isAead ? _cipher!.TagSize : 0;
+        // With an -etm MAC the packet length is in clear and the MAC covers the encrypted packet (OpenSSH PROTOCOL 1.5)
+        bool etm = _mac?.IsEtm == true && !isAead;
 
         // Read first block to determine packet length
         // For AEAD, only the 4-byte packet_length is read first
@@ -125,7 +127,7 @@ internal sealed class SshPacketDecoder : IDisposable
 
         byte[] firstBlock;
         byte[]? encryptedLength = null;
-        int firstBlockSize = isAead ? 4 : _blockSize;
+        int firstBlockSize = isAead || etm ? 4 : _blockSize;
 
         firstBlock = new byte[firstBlockSize];
 
@@ -147,7 +149,7 @@ internal sealed class SshPacketDecoder : IDisposable
                 chacha.DecryptLength(seqBytes, firstBlock, firstBlock);
             }
         }
-        else if (!isAead && _cipher != null)
+        else if (!isAead && !etm && _cipher != null)
         {
             // Non-AEAD: decrypt first block normally
             _cipher.Transform(firstBlock, firstBlock);
@@ -201,9 +203,9 @@ internal sealed class SshPacketDecoder : IDisposable
                 await ReadExactAsync(stream, receivedAuth, ct).ConfigureAwait(false);
             }
 
-            // For non-AEAD: decrypt remaining packet bytes and verify MAC
+            // For non-AEAD: decrypt remaining packet bytes and verify MAC (-etm: verify MAC, then decrypt)
             // For AEAD: the whole packet (except 4 length bytes) is decrypted at once
-            if (!isAead && _cipher != null && dataToRead > 0)
+            if (!isAead && !etm && _cipher != null && dataToRead > 0)
             {
                 // Non-AEAD: decrypt remaining bytes
                 var toDecrypt = packetBuffer.AsSpan(firstBlockSize, dataToRead);
@@ -279,6 +281,9 @@ internal sealed class SshPacketDecoder : IDisposable
                 {
                     ArrayPool<byte>.Shared.Return(verifiedData);
                 }
+
+                if (etm)
+                    _cipher?.Transform(packetBuffer.AsSpan(4, (int)wirePacketLength), packetBuffer.AsSpan(4, (int)wirePacketLength));
             }
 
             // Parse packet structure (after decryption)

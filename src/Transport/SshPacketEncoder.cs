@@ -133,10 +133,13 @@ internal sealed class SshPacketEncoder : IDisposable
             int payloadLength = compressedPayload.Length;
             int blockSize = _blockSize;
 
+            // With an -etm MAC the packet length stays in clear and the MAC covers the encrypted packet (OpenSSH PROTOCOL 1.5)
+            bool etm = _mac?.IsEtm == true && _cipher?.IsAead != true;
+
             int paddingNeeded;
-            if (_cipher?.IsAead == true)
+            if (_cipher?.IsAead == true || etm)
             {
-                // For AEAD, align only the encrypted portion: padding_length + payload + padding
+                // For AEAD and -etm, align only the encrypted portion: padding_length + payload + padding
                 // The 4-byte length is not part of the main encrypted block
                 var encryptedLen = 1 + payloadLength;
                 var remainder = encryptedLen % blockSize;
@@ -206,8 +209,12 @@ internal sealed class SshPacketEncoder : IDisposable
             GenerateRandomBytes(paddingSpan);
             writer.WriteRaw(paddingSpan);
 
-            // Calculate MAC (computed BEFORE encryption per RFC 4253 Section 6.4)
-            // MAC is computed over: sequence_number + unencrypted packet
+            // -etm: encrypt everything after packet_length first, so the MAC below covers the encrypted packet
+            if (etm)
+                _cipher?.Transform(packet.AsSpan(4, packetLength), packet.AsSpan(4, packetLength));
+
+            // Calculate MAC (computed BEFORE encryption per RFC 4253 Section 6.4, after it for -etm)
+            // MAC is computed over: sequence_number + packet (unencrypted, or length in clear + encrypted for -etm)
             byte[]? macBuffer = null;
             if (_mac != null && !(_cipher?.IsAead ?? false))
             {
@@ -228,8 +235,8 @@ internal sealed class SshPacketEncoder : IDisposable
                 }
             }
 
-            // Encrypt packet data (packet_length through padding) AFTER MAC calculation
-            if (_cipher != null)
+            // Encrypt packet data (packet_length through padding) AFTER MAC calculation (-etm: done above)
+            if (_cipher != null && !etm)
             {
                 var packetData = packet.AsSpan(0, 4 + packetLength);
 

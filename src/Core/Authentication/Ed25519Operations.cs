@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 namespace ZaltaBex.Core.Authentication;
 
 /// <summary>
-/// Implementation of Ed25519 signing using SHA-512.
+/// Implementation of Ed25519 signing and verification using SHA-512.
 /// Based on RFC 8032.
 /// </summary>
 internal static class Ed25519Operations
@@ -99,6 +99,43 @@ internal static class Ed25519Operations
         EncodeScalar(sScalar, signature, 32);
 
         return signature;
+    }
+
+    /// <summary>
+    /// Verifies an Ed25519 signature (RFC 8032 §5.1.7): checks [S]B = R + [k]A with k = SHA-512(R || A || message) mod L.
+    /// </summary>
+    public static bool Verify(ReadOnlySpan<byte> publicKey, ReadOnlySpan<byte> message, ReadOnlySpan<byte> signature)
+    {
+        if (publicKey.Length != 32 || signature.Length != 64)
+            return false;
+
+        var sScalar = DecodeScalar(signature.Slice(32).ToArray());
+        if (sScalar >= L)
+            return false;
+
+        var (ax, ay) = DecodePoint(publicKey.ToArray());
+        if (ay >= P || ax >= P || !IsOnCurve(ax, ay))
+            return false;
+
+        using var sha512 = IncrementalHash.CreateHash(HashAlgorithmName.SHA512);
+        sha512.AppendData(signature.Slice(0, 32));
+        sha512.AppendData(publicKey);
+        sha512.AppendData(message);
+        var kScalar = ReduceModL(sha512.GetHashAndReset());
+
+        // [S]B + [k](-A) must encode to R
+        var (sx, sy) = ScalarMult(sScalar);
+        var (kx, ky) = ScalarMultPoint(kScalar, (P - ax) % P, ay);
+        var (rx, ry) = PointAdd(sx, sy, kx, ky);
+        return CryptographicOperations.FixedTimeEquals(EncodePoint(rx, ry), signature.Slice(0, 32));
+    }
+
+    private static bool IsOnCurve(BigInteger x, BigInteger y)
+    {
+        // -x^2 + y^2 = 1 + d x^2 y^2 (mod p)
+        var x2 = x * x % P;
+        var y2 = y * y % P;
+        return ((y2 - x2 - 1 - D * x2 % P * y2) % P + P) % P == 0;
     }
 
     private static BigInteger ReduceModL(byte[] hash)

@@ -137,7 +137,7 @@ public sealed class KeyboardInteractiveAuthMethod : IAuthenticationMethod
         var responseSize = 5; // SSH_MSG_USERAUTH_INFO_RESPONSE + response count
         foreach (var resp in responses)
         {
-            responseSize += 4 + (resp?.Length ?? 0); // string length + content
+            responseSize += 4 + System.Text.Encoding.UTF8.GetByteCount(resp ?? ""); // string length + UTF-8 content
         }
 
         var infoResponse = new byte[responseSize];

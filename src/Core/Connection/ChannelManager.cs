@@ -130,11 +130,10 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         writer.WriteString(bindAddress);
         writer.WriteUInt32(bindPort);
 
-        var success = await SendGlobalRequestAsync("tcpip-forward", true, data, ct).ConfigureAwait(false);
-        // RFC 4254: if bindPort == 0, server picks a port; client still needs a non-zero return
-        // to indicate success. We return 1 as a placeholder (server decides actual port).
-        if (!success) return 0;
-        return bindPort == 0 ? 1 : bindPort;
+        var reply = await SendGlobalRequestForReplyAsync("tcpip-forward", true, data, ct).ConfigureAwait(false);
+        // RFC 4254 §7.1: if bindPort == 0, the server picks a port and returns it in its success reply.
+        if (reply == 0) return 0;
+        return bindPort == 0 ? reply : bindPort;
     }
 
     public async ValueTask<bool> CancelRemoteForwardingAsync(string bindAddress, uint bindPort, CancellationToken ct = default)
@@ -151,6 +150,10 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
     }
 
     public async ValueTask<bool> SendGlobalRequestAsync(string requestName, bool wantReply, ReadOnlyMemory<byte> data = default, CancellationToken ct = default)
+        => await SendGlobalRequestForReplyAsync(requestName, wantReply, data, ct).ConfigureAwait(false) != 0;
+
+    // Returns 0 on failure, else the leading uint32 of the success reply (the bound port of "tcpip-forward") or 1.
+    private async ValueTask<uint> SendGlobalRequestForReplyAsync(string requestName, bool wantReply, ReadOnlyMemory<byte> data, CancellationToken ct)
     {
         if (string.IsNullOrEmpty(requestName))
             throw new ArgumentNullException(nameof(requestName));
@@ -166,7 +169,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         if (!wantReply)
         {
             await _transport.SendPacketAsync(buffer, ct).ConfigureAwait(false);
-            return true;
+            return 1;
         }
 
         // Same TCS race fix as channel requests — assign before sending.
@@ -176,8 +179,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         await _transport.SendPacketAsync(buffer, ct).ConfigureAwait(false);
 
         using var cts = ct.Register(() => tcs.TrySetCanceled(ct));
-        var response = await tcs.Task.ConfigureAwait(false);
-        return response != 0;
+        return await tcs.Task.ConfigureAwait(false);
     }
 
     private async ValueTask SendChannelOpenAsync(SshChannel channel, string channelType, ReadOnlyMemory<byte> extraData, CancellationToken ct)
@@ -345,7 +347,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
                     var senderChannel = reader.ReadUInt32();
                     var initialWindowSize = reader.ReadUInt32();
                     var maxPacketSize = reader.ReadUInt32();
-                    var extraData = reader.Remaining > 0 ? reader.ReadStringAsSpan().ToArray() : Array.Empty<byte>();
+                    var extraData = reader.ReadRemainingBytes().ToArray(); // type-specific fields, not wrapped in a string
                     await HandleChannelOpenAsync(channelType, senderChannel, initialWindowSize, maxPacketSize, extraData).ConfigureAwait(false);
                     break;
                 }
@@ -538,6 +540,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
             confirmationWriter.WriteUInt32(DefaultMaxPacketSize);
 
             await _transport.SendPacketAsync(confirmationBuffer).ConfigureAwait(false);
+            args.SetAcceptedChannel(channel);
         }
         else
         {
@@ -558,7 +561,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
     {
         var tcs = _globalRequestCompletion;
         if (tcs != null)
-            Interlocked.Exchange(ref _globalRequestCompletion, new TaskCompletionSource<uint>())?.TrySetResult(1);
+            Interlocked.Exchange(ref _globalRequestCompletion, new TaskCompletionSource<uint>())?.TrySetResult(reader.Remaining >= 4 ? Math.Max(1u, reader.ReadUInt32()) : 1u);
     }
 
     private void HandleRequestFailure()

@@ -274,9 +274,7 @@ internal abstract class SshChannel : ISshChannel
         Memory<byte> buffer,
         CancellationToken ct = default)
     {
-        if (State == SshChannelState.Closed)
-            return 0;
-
+        // Data queued before EOF/CLOSE is still served; the completed queue then yields 0.
         // Serve data left over from a previous read first
         lock (_stateLock)
         {
@@ -323,7 +321,8 @@ internal abstract class SshChannel : ISshChannel
         ReadOnlyMemory<byte> data,
         CancellationToken ct = default)
     {
-        if (State != SshChannelState.Open)
+        // The peer's EOF ends only its own direction (RFC 4254 §5.3): writing stays allowed
+        if (State != SshChannelState.Open && State != SshChannelState.RemoteEof)
             throw new SshChannelException("Channel is not open", LocalChannelId);
 
         // Split data into chunks respecting MaxPacketSize and RemoteWindowSize

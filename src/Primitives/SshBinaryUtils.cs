@@ -2,7 +2,7 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Numerics;
 
-namespace ZaltaBex.HostKeys;
+namespace ZaltaBex.Primitives;
 
 /// <summary>
 /// Provides SSH-specific binary read operations.
@@ -117,6 +117,19 @@ internal ref struct SshDataReader
 
         return _buffer[_position];
     }
+
+    /// <summary>Reads a name-list (RFC 4251 §5): a string of comma-separated names.</summary>
+    public string[] ReadNameList()
+    {
+        var list = ReadString();
+        return list.Length == 0 ? [] : list.Split(',');
+    }
+
+    /// <summary>Reads all bytes not read yet.</summary>
+    public ReadOnlySpan<byte> ReadRemainingBytes()
+    {
+        return ReadBytes(Remaining);
+    }
 }
 
 /// <summary>
@@ -133,7 +146,8 @@ internal ref struct SshDataWriter
         _position = 0;
     }
 
-    public int Position => _position;
+    /// <summary>Number of bytes written so far.</summary>
+    public int BytesWritten => _position;
 
     public ReadOnlySpan<byte> WrittenSpan => _buffer.Slice(0, _position);
 
@@ -177,7 +191,7 @@ internal ref struct SshDataWriter
         _position += bytes.Length;
     }
 
-    public void WriteString(ReadOnlySpan<byte> data)
+    public void WriteString(scoped ReadOnlySpan<byte> data)
     {
         WriteUInt32((uint)data.Length);
 
@@ -217,13 +231,20 @@ internal ref struct SshDataWriter
         _position += bytes.Length;
     }
 
-    public void WriteBytes(ReadOnlySpan<byte> data)
+    /// <summary>Writes bytes as they are (no length prefix).</summary>
+    public void WriteRaw(scoped ReadOnlySpan<byte> data)
     {
         if (_position + data.Length > _buffer.Length)
             throw new InvalidOperationException("Buffer overflow");
 
         data.CopyTo(_buffer.Slice(_position));
         _position += data.Length;
+    }
+
+    /// <summary>Writes a name-list (RFC 4251 §5): the names joined by commas, as a string.</summary>
+    public void WriteNameList(string[] names)
+    {
+        WriteString(string.Join(",", names));
     }
 
     public byte[] ToArray()

@@ -1,0 +1,8 @@
+using System.Security.Cryptography;
+
+namespace ZaltaBex.HostKeys;
+
+/// <summary>
+/// ECDSA host key on NIST P-256 with SHA-256. Algorithm name: ecdsa-sha2-nistp256
+/// </summary>
+public sealed class EcdsaNistp256HostKey() : EcdsaHostKey("nistp256", ECCurve.NamedCurves.nistP256, 32, HashAlgorithmName.SHA256);
