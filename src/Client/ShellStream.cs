@@ -362,7 +362,9 @@ public sealed class ShellStream : Stream
 
                 if (text.Contains(expected))
                 {
-                    return received.ToString();
+                    var raw = received.ToString();
+                    var at = raw.IndexOf(expected, StringComparison.Ordinal);
+                    return KeepRest(raw, at < 0 ? raw.Length : at + expected.Length, encoding);
                 }
             }
         }
@@ -438,7 +440,9 @@ public sealed class ShellStream : Stream
 
                 if (pattern.IsMatch(text))
                 {
-                    return received.ToString();
+                    var raw = received.ToString();
+                    var match = pattern.Match(raw);
+                    return KeepRest(raw, match.Success ? match.Index + match.Length : raw.Length, encoding);
                 }
             }
         }
@@ -543,6 +547,27 @@ public sealed class ShellStream : Stream
     }
 
     #region Private Methods
+
+    /// <summary>
+    /// Puts the text read past a match back in front of the read buffer and returns the text up to the match.
+    /// </summary>
+    private string KeepRest(string received, int end, Encoding encoding)
+    {
+        _readLock.Wait();
+        try
+        {
+            var queued = _readBuffer.ToArray();
+            _readBuffer.SetLength(0);
+            _readBuffer.Write(encoding.GetBytes(received[end..]));
+            _readBuffer.Write(queued);
+        }
+        finally
+        {
+            _readLock.Release();
+        }
+
+        return received[..end];
+    }
 
     private void OnDataReceived(object? sender, ChannelDataEventArgs e)
     {

@@ -115,8 +115,16 @@ public static class SshClientFactory
         // Create channel manager
         var channelManager = new ChannelManager(transport);
 
-        // Create SSH client with pre-configured dependencies
-        return new SshClient(settings, transport, authService, channelManager);
+        // Create SSH client with pre-configured dependencies; if it refuses (licence), close the connection just opened
+        try
+        {
+            return new SshClient(settings, transport, authService, channelManager);
+        }
+        catch
+        {
+            await transport.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>

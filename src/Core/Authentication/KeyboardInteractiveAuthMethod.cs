@@ -52,7 +52,7 @@ public sealed class KeyboardInteractiveAuthMethod : IAuthenticationMethod
             throw new ArgumentException("Service name cannot be null or empty", nameof(serviceName));
 
         // Send SSH_MSG_USERAUTH_REQUEST with method-name "keyboard-interactive"
-        var request = new byte[5 + username.Length + 4 + serviceName.Length + 4 + 20 + 4 + 4]; // message type + strings + lengths
+        var request = new byte[5 + System.Text.Encoding.UTF8.GetByteCount(username) + 4 + serviceName.Length + 4 + 20 + 4 + 4]; // message type + strings + lengths
         var writer = new SshDataWriter(request);
         writer.WriteByte(SshConstants.SSH_MSG_USERAUTH_REQUEST);
         writer.WriteString(username);

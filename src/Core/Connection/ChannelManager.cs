@@ -20,7 +20,8 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
     private readonly ConcurrentDictionary<uint, SshChannel> _channels = new();
     private readonly ConcurrentDictionary<uint, TaskCompletionSource<bool>> _channelOpenCompletions = new();
     private readonly ConcurrentDictionary<uint, TaskCompletionSource<bool>> _requestCompletions = new();
-    private TaskCompletionSource<uint> _globalRequestCompletion = new();
+    private readonly ConcurrentQueue<TaskCompletionSource<uint>> _globalRequestCompletions = new();
+    private readonly SemaphoreSlim _globalRequestLock = new(1, 1);
     private int _nextLocalChannelId;
     private Task? _receiveTask;
     private readonly CancellationTokenSource _disposeCts = new();
@@ -172,11 +173,18 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
             return 1;
         }
 
-        // Same TCS race fix as channel requests — assign before sending.
-        var tcs = new TaskCompletionSource<uint>();
-        Interlocked.Exchange(ref _globalRequestCompletion, tcs);
-
-        await _transport.SendPacketAsync(buffer, ct).ConfigureAwait(false);
+        // Replies come in request order (RFC 4254 §4): queue each waiter as its request is sent.
+        var tcs = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await _globalRequestLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            _globalRequestCompletions.Enqueue(tcs);
+            await _transport.SendPacketAsync(buffer, ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            _globalRequestLock.Release();
+        }
 
         using var cts = ct.Register(() => tcs.TrySetCanceled(ct));
         return await tcs.Task.ConfigureAwait(false);
@@ -195,7 +203,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         if (!extraData.IsEmpty)
             writer.WriteRaw(extraData.Span);
 
-        var tcs = new TaskCompletionSource<bool>();
+        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _channelOpenCompletions[channel.LocalChannelId] = tcs;
 
         try
@@ -240,8 +248,9 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
             return true;
         }
 
-        // Use TCS per channel to avoid races — assign TCS BEFORE sending request
-        var tcs = new TaskCompletionSource<bool>();
+        // Use TCS per channel to avoid races — assign TCS BEFORE sending request; the caller's continuation
+        // must not run on (and block) the receive loop
+        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _requestCompletions[localChannelId] = tcs;
 
         try
@@ -320,7 +329,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
                 break;
 
             case SshConnMessageType.ChannelClose:
-                HandleChannelClose(ref reader);
+                await HandleChannelCloseAsync(reader.ReadUInt32()).ConfigureAwait(false);
                 break;
 
             case SshConnMessageType.ChannelRequest:
@@ -417,11 +426,12 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
             channel.HandleEof();
     }
 
-    private void HandleChannelClose(ref SshDataReader reader)
+    private async ValueTask HandleChannelCloseAsync(uint recipientChannel)
     {
-        var recipientChannel = reader.ReadUInt32();
         if (_channels.TryGetValue(recipientChannel, out var channel))
         {
+            // RFC 4254 §5.3: answer the peer's CLOSE with our own unless we sent one already
+            await channel.CloseAsync().ConfigureAwait(false);
             channel.HandleClose();
             _channels.TryRemove(recipientChannel, out _);
         }
@@ -559,16 +569,14 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
 
     private void HandleRequestSuccess(ref SshDataReader reader)
     {
-        var tcs = _globalRequestCompletion;
-        if (tcs != null)
-            Interlocked.Exchange(ref _globalRequestCompletion, new TaskCompletionSource<uint>())?.TrySetResult(reader.Remaining >= 4 ? Math.Max(1u, reader.ReadUInt32()) : 1u);
+        if (_globalRequestCompletions.TryDequeue(out var tcs))
+            tcs.TrySetResult(reader.Remaining >= 4 ? Math.Max(1u, reader.ReadUInt32()) : 1u);
     }
 
     private void HandleRequestFailure()
     {
-        var tcs = _globalRequestCompletion;
-        if (tcs != null)
-            Interlocked.Exchange(ref _globalRequestCompletion, new TaskCompletionSource<uint>())?.TrySetResult(0);
+        if (_globalRequestCompletions.TryDequeue(out var tcs))
+            tcs.TrySetResult(0);
     }
 
     public async ValueTask DisposeAsync()

@@ -23,6 +23,7 @@ internal abstract class SshChannel : ISshChannel
     private readonly Channel<(uint DataType, ReadOnlyMemory<byte> Data)> _extendedDataQueue;
     private readonly SemaphoreSlim _windowSemaphore = new(1, 1);
     private ReadOnlyMemory<byte> _pendingData;
+    private int _closeSent;
     private bool _disposed;
 
     #region Events
@@ -451,7 +452,9 @@ internal abstract class SshChannel : ISshChannel
     /// <inheritdoc />
     public virtual async ValueTask CloseAsync(CancellationToken ct = default)
     {
-        if (State == SshChannelState.Closed || State == SshChannelState.LocalClose)
+        // One CLOSE per channel, also when the peer's EOF overwrote LocalClose or its CLOSE is answered at the same time:
+        // a second one would name a channel the peer has already freed
+        if (State == SshChannelState.Closed || Interlocked.Exchange(ref _closeSent, 1) != 0)
             return;
 
         State = SshChannelState.LocalClose;

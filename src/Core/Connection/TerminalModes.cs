@@ -58,8 +58,8 @@ internal static class TerminalModes
         {
             var opcode = reader.ReadByte();
 
-            // TTY_OP_END (opcode 0) - end of modes
-            if (opcode == 0)
+            // TTY_OP_END (opcode 0) ends the modes; opcodes 160..255 are undefined and stop parsing (RFC 4254 §8)
+            if (opcode == 0 || opcode >= 160)
                 break;
 
             // Each mode is 4 bytes (value) after the opcode
