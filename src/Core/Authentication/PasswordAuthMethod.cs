@@ -40,12 +40,7 @@ public sealed class PasswordAuthMethod : IAuthenticationMethod
     /// <exception cref="ArgumentException">Thrown when username or serviceName is null or empty.</exception>
     public async ValueTask<AuthMethodResult> AuthenticateAsync(ISshTransport transport, string username, string serviceName, CancellationToken ct)
     {
-        if (transport == null)
-            throw new ArgumentNullException(nameof(transport));
-        if (string.IsNullOrEmpty(username))
-            throw new ArgumentException("Username cannot be null or empty", nameof(username));
-        if (string.IsNullOrEmpty(serviceName))
-            throw new ArgumentException("Service name cannot be null or empty", nameof(serviceName));
+        UserAuthReply.CheckArguments(transport, username, serviceName);
 
         // SSH_MSG_USERAUTH_REQUEST: user, service, "password", FALSE, password
         var request = new byte[1 + 4 + Encoding.UTF8.GetByteCount(username) + 4 + Encoding.UTF8.GetByteCount(serviceName)

@@ -47,12 +47,7 @@ public sealed class PublicKeyAuthMethod : IAuthenticationMethod
     /// <exception cref="SshException">Thrown when the transport has no session id or the server answers out of protocol.</exception>
     public async ValueTask<AuthMethodResult> AuthenticateAsync(ISshTransport transport, string username, string serviceName, CancellationToken ct)
     {
-        if (transport == null)
-            throw new ArgumentNullException(nameof(transport));
-        if (string.IsNullOrEmpty(username))
-            throw new ArgumentException("Username cannot be null or empty", nameof(username));
-        if (string.IsNullOrEmpty(serviceName))
-            throw new ArgumentException("Service name cannot be null or empty", nameof(serviceName));
+        UserAuthReply.CheckArguments(transport, username, serviceName);
 
         var key = _credential.PrivateKey;
         var publicKeyBlob = key.GetPublicKeyBlob();

@@ -11,6 +11,21 @@ namespace ZaltaBex.Core.Authentication;
 internal static class UserAuthReply
 {
     /// <summary>
+    /// Checks the arguments every authentication method takes.
+    /// </summary>
+    /// <exception cref="ArgumentNullException">Thrown when transport is null.</exception>
+    /// <exception cref="ArgumentException">Thrown when username or serviceName is null or empty.</exception>
+    public static void CheckArguments(ISshTransport transport, string username, string serviceName)
+    {
+        if (transport == null)
+            throw new ArgumentNullException(nameof(transport));
+        if (string.IsNullOrEmpty(username))
+            throw new ArgumentException("Username cannot be null or empty", nameof(username));
+        if (string.IsNullOrEmpty(serviceName))
+            throw new ArgumentException("Service name cannot be null or empty", nameof(serviceName));
+    }
+
+    /// <summary>
     /// Receives the next authentication answer, skipping SSH_MSG_USERAUTH_BANNER messages.
     /// </summary>
     /// <param name="transport">The SSH transport.</param>
