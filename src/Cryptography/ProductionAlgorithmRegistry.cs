@@ -32,6 +32,7 @@ public sealed class ProductionAlgorithmRegistry : ISshAlgorithmRegistry
         [Aes256GcmCipher.AlgorithmName] = (new(true, 32, 12), (k, _) => new Aes256GcmCipher(k)),
         [Aes128GcmCipher.AlgorithmName] = (new(true, 16, 12), (k, _) => new Aes128GcmCipher(k)),
         [Aes256CtrCipher.AlgorithmName] = (new(false, 32, 16), (k, iv) => new Aes256CtrCipher(k, iv)),
+        [Aes192CtrCipher.AlgorithmName] = (new(false, 24, 16), (k, iv) => new Aes192CtrCipher(k, iv)),
         [Aes128CtrCipher.AlgorithmName] = (new(false, 16, 16), (k, iv) => new Aes128CtrCipher(k, iv)),
     };
 

@@ -25,6 +25,7 @@ public class TransportTests
     [InlineData("cipher", "aes256-gcm@openssh.com")]
     [InlineData("cipher", "aes128-gcm@openssh.com")]
     [InlineData("cipher", "aes256-ctr")]
+    [InlineData("cipher", "aes192-ctr")]
     [InlineData("cipher", "aes128-ctr")]
     [InlineData("mac", "hmac-sha2-256")]
     [InlineData("mac", "hmac-sha2-512")]
@@ -66,7 +67,6 @@ public class TransportTests
     [InlineData("kex", "diffie-hellman-group1-sha1", "key exchange")] // the server does not offer it
     [InlineData("kex", "curve25519-sha256", "key exchange")] // the server offers it, the registry lacks it
     [InlineData("hostkey", "ssh-dss", "host key")]
-    [InlineData("cipher", "aes192-ctr", "encryption")]
     [InlineData("mac", "hmac-sha1", "MAC")]
     [InlineData("mac", "hmac-md5", "MAC")]
     public async Task NoUsableAlgorithmFailsNamingTheCategory(string kind, string name, string category)
