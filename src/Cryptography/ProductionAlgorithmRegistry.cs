@@ -38,10 +38,10 @@ public sealed class ProductionAlgorithmRegistry : ISshAlgorithmRegistry
 
     private static readonly Dictionary<string, (MacInfo Info, MacFactory Create)> Macs = new()
     {
-        ["hmac-sha2-256"] = (new(32, 32), k => new HmacSha256Mac(k)),
-        ["hmac-sha2-512"] = (new(64, 64), k => new HmacSha512Mac(k)),
-        ["hmac-sha2-256-etm@openssh.com"] = (new(32, 32), k => new HmacSha256EtmMac(k)),
-        ["hmac-sha2-512-etm@openssh.com"] = (new(64, 64), k => new HmacSha512EtmMac(k)),
+        ["hmac-sha2-256"] = (new(32, 32), k => new HmacSha256(k)),
+        ["hmac-sha2-512"] = (new(64, 64), k => new HmacSha512(k)),
+        ["hmac-sha2-256-etm@openssh.com"] = (new(32, 32), k => new HmacSha256(k, isEtm: true)),
+        ["hmac-sha2-512-etm@openssh.com"] = (new(64, 64), k => new HmacSha512(k, isEtm: true)),
     };
 
     /// <summary>The shared instance.</summary>

@@ -9,7 +9,7 @@ namespace ZaltaBex.Transport;
 /// SSH transport (RFC 4253) over an <see cref="ISshNetworkStream"/>: identification exchange, key exchange through
 /// <see cref="KeyExchangeHandler"/>, then packets through <see cref="SshPacketEncoder"/> / <see cref="SshPacketDecoder"/>.
 /// </summary>
-public sealed class SshTransport : ISshTransport
+internal sealed class SshTransport : ISshTransport
 {
     private readonly ISshNetworkStream _stream;
     private readonly ISshAlgorithmRegistry _registry;

@@ -5,7 +5,7 @@ namespace ZaltaBex.Transport;
 /// <summary>
 /// An <see cref="ISshNetworkStream"/> over a TCP connection.
 /// </summary>
-public sealed class TcpNetworkStream : ISshNetworkStream
+internal sealed class TcpNetworkStream : ISshNetworkStream
 {
     private readonly TcpClient _client;
     private readonly NetworkStream _stream;
