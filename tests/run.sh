@@ -51,6 +51,7 @@ MaxStartups 100
 AllowTcpForwarding yes
 Banner $work/banner
 AcceptEnv ZALTABEX_TEST_VAR
+RekeyLimit 1M
 Subsystem sftp /usr/lib/openssh/sftp-server
 CONF
 

@@ -22,7 +22,7 @@ internal sealed class KeyExchangeHandler
 
     /// <summary>
     /// Performs the full key exchange handshake over the given stream.
-    /// Called after version exchange is complete.
+    /// Called after version exchange is complete, and again when the server re-keys with <paramref name="serverKexInitPacket"/>.
     /// </summary>
     public async ValueTask<KeyExchangeResult> PerformKeyExchangeAsync(
         ISshNetworkStream stream,
@@ -32,6 +32,7 @@ internal sealed class KeyExchangeHandler
         string serverVersionString,
         byte[]? existingSessionId,
         EventHandler<HostKeyEventArgs>? hostKeyVerificationHandler,
+        SshPacket? serverKexInitPacket,
         CancellationToken ct = default)
     {
         // 1. Send client KEXINIT
@@ -42,8 +43,8 @@ internal sealed class KeyExchangeHandler
         await stream.WriteAsync(fullPacket, ct).ConfigureAwait(false);
         await stream.FlushAsync(ct).ConfigureAwait(false);
 
-        // 2. Receive server KEXINIT
-        SshPacket serverPacket = await decoder.DecodePacketAsync(stream, ct).ConfigureAwait(false);
+        // 2. Receive server KEXINIT (already read when the server started the exchange)
+        SshPacket serverPacket = serverKexInitPacket ?? await decoder.DecodePacketAsync(stream, ct).ConfigureAwait(false);
         if (serverPacket.MessageType != (byte)SshMessageType.KexInit)
         {
             throw new SshConnectionException(

@@ -67,34 +67,7 @@ internal sealed class SshTransport : ISshTransport
             await _stream.FlushAsync(ct).ConfigureAwait(false);
             ServerVersion = await ReadServerIdentificationAsync(ct).ConfigureAwait(false);
 
-            EventHandler<HostKeyEventArgs>? hostKeyHandler = HostKeyReceived is null ? null : (_, e) => HostKeyReceived?.Invoke(this, e);
-            KeyExchangeResult result = await new KeyExchangeHandler(_registry, _settings).PerformKeyExchangeAsync(
-                _stream, _encoder, _decoder, ClientVersion, ServerVersion, null, hostKeyHandler, ct).ConfigureAwait(false);
-
-            SshAlgorithmSet algorithms = result.Algorithms;
-            DerivedKeys keys = result.DerivedKeys;
-            _encoder.SetCipher(_registry.CreateCipher(algorithms.EncryptionClientToServer, keys.EncryptionKeyClientToServer, keys.InitialIvClientToServer));
-            if (algorithms.MacClientToServer.Length == 0)
-            {
-                _encoder.SetAeadIv(keys.InitialIvClientToServer); // AEAD: the IV is the nonce base
-            }
-            else
-            {
-                _encoder.SetMac(_registry.CreateMac(algorithms.MacClientToServer, keys.IntegrityKeyClientToServer));
-            }
-
-            _decoder.SetCipher(_registry.CreateCipher(algorithms.EncryptionServerToClient, keys.EncryptionKeyServerToClient, keys.InitialIvServerToClient));
-            if (algorithms.MacServerToClient.Length == 0)
-            {
-                _decoder.SetAeadIv(keys.InitialIvServerToClient);
-            }
-            else
-            {
-                _decoder.SetMac(_registry.CreateMac(algorithms.MacServerToClient, keys.IntegrityKeyServerToClient));
-            }
-
-            SessionId = result.SessionId;
-            ActiveAlgorithms = algorithms;
+            await ExchangeKeysAsync(null, ct).ConfigureAwait(false);
             _state = SshTransportState.Connected;
         }
         catch
@@ -149,6 +122,21 @@ internal sealed class SshTransport : ISshTransport
             try
             {
                 packet = await _decoder.DecodePacketAsync(_stream, ct).ConfigureAwait(false);
+                if (packet.MessageType == (byte)SshMessageType.KexInit)
+                {
+                    // The server re-keys (RFC 4253 §9): other senders wait on the send lock until the new keys are in use
+                    await _sendLock.WaitAsync(ct).ConfigureAwait(false);
+                    try
+                    {
+                        await ExchangeKeysAsync(packet, ct).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        _sendLock.Release();
+                    }
+
+                    continue;
+                }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -214,6 +202,42 @@ internal sealed class SshTransport : ISshTransport
         await CloseAsync(null).ConfigureAwait(false);
         _encoder.Dispose();
         _decoder.Dispose();
+    }
+
+    /// <summary>
+    /// Runs a key exchange through <see cref="KeyExchangeHandler"/> (answering <paramref name="serverKexInit"/> when the server
+    /// re-keys) and installs the new ciphers and MACs; <see cref="SessionId"/> stays the first exchange's hash.
+    /// </summary>
+    private async ValueTask ExchangeKeysAsync(SshPacket? serverKexInit, CancellationToken ct)
+    {
+        EventHandler<HostKeyEventArgs>? hostKeyHandler = HostKeyReceived is null ? null : (_, e) => HostKeyReceived?.Invoke(this, e);
+        KeyExchangeResult result = await new KeyExchangeHandler(_registry, _settings).PerformKeyExchangeAsync(
+            _stream, _encoder, _decoder, ClientVersion, ServerVersion!, SessionId, hostKeyHandler, serverKexInit, ct).ConfigureAwait(false);
+
+        SshAlgorithmSet algorithms = result.Algorithms;
+        DerivedKeys keys = result.DerivedKeys;
+        _encoder.SetCipher(_registry.CreateCipher(algorithms.EncryptionClientToServer, keys.EncryptionKeyClientToServer, keys.InitialIvClientToServer));
+        if (algorithms.MacClientToServer.Length == 0)
+        {
+            _encoder.SetAeadIv(keys.InitialIvClientToServer); // AEAD: the IV is the nonce base
+        }
+        else
+        {
+            _encoder.SetMac(_registry.CreateMac(algorithms.MacClientToServer, keys.IntegrityKeyClientToServer));
+        }
+
+        _decoder.SetCipher(_registry.CreateCipher(algorithms.EncryptionServerToClient, keys.EncryptionKeyServerToClient, keys.InitialIvServerToClient));
+        if (algorithms.MacServerToClient.Length == 0)
+        {
+            _decoder.SetAeadIv(keys.InitialIvServerToClient);
+        }
+        else
+        {
+            _decoder.SetMac(_registry.CreateMac(algorithms.MacServerToClient, keys.IntegrityKeyServerToClient));
+        }
+
+        SessionId = result.SessionId;
+        ActiveAlgorithms = algorithms;
     }
 
     /// <summary>
