@@ -9,10 +9,8 @@ public abstract class SshCredential
     /// Initializes a new instance of the <see cref="SshCredential"/> class.
     /// </summary>
     /// <param name="username">The user name to authenticate as.</param>
-    /// <exception cref="ArgumentException">Thrown when username is null or empty.</exception>
     protected SshCredential(string username)
     {
-        ArgumentException.ThrowIfNullOrEmpty(username);
         Username = username;
     }
 

@@ -45,13 +45,9 @@ public sealed class LocalPortForwarder : IAsyncDisposable
     /// Starts listening and forwarding accepted connections.
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
-    /// <exception cref="InvalidOperationException">Thrown when the forwarder was already started.</exception>
     public async ValueTask StartAsync(CancellationToken ct = default)
     {
         ThrowIfDisposed();
-        if (_listener != null)
-            throw new InvalidOperationException("The forwarder is already started");
-
         var address = IPAddress.TryParse(_localHost, out var parsed)
             ? parsed
             : (await Dns.GetHostAddressesAsync(_localHost, ct).ConfigureAwait(false))[0];

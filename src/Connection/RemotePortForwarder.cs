@@ -47,13 +47,10 @@ public sealed class RemotePortForwarder : IAsyncDisposable
     /// Sends the "tcpip-forward" request and starts accepting the server's forwarded connections.
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
-    /// <exception cref="InvalidOperationException">Thrown when the forwarder was already started.</exception>
     /// <exception cref="SshException">Thrown when the server refuses the forwarding.</exception>
     public async ValueTask StartAsync(CancellationToken ct = default)
     {
         ThrowIfDisposed();
-        if (_started)
-            throw new InvalidOperationException("The forwarder is already started");
         _started = true;
 
         // Subscribe first so that a connection arriving right after the reply is not missed

@@ -11,6 +11,4 @@ public enum FingerprintType
     SHA256 = Sha256,
     /// <summary>MD5, printed as colon-separated hex.</summary>
     Md5,
-    /// <summary>Same as <see cref="Md5"/>.</summary>
-    MD5 = Md5,
 }

@@ -99,7 +99,6 @@ public sealed class SftpFileStream : Stream
             throw new NotSupportedException("The stream does not support writing.");
         }
 
-        ArgumentOutOfRangeException.ThrowIfNegative(value);
         _operations.FSetStatAsync(_handle, SftpFileAttributes.FromSize((ulong)value), CancellationToken.None)
             .AsTask().GetAwaiter().GetResult();
         _length = value;

@@ -123,7 +123,7 @@ internal sealed class SshPacketDecoder : IDisposable
 
         // Read first block to determine packet length
         // For AEAD, only the 4-byte packet_length is read first
-        // For non-AEAD, it's encrypted with the first block
+        // For non-AEAD, it's encrypted with the first block (for -etm, only the 4-byte packet_length is read, in clear)
 
         byte[] firstBlock;
         byte[]? encryptedLength = null;

@@ -218,7 +218,7 @@ internal sealed class SshPacketEncoder : IDisposable
             byte[]? macBuffer = null;
             if (_mac != null && !(_cipher?.IsAead ?? false))
             {
-                // Non-AEAD: compute MAC over unencrypted data
+                // Non-AEAD: compute MAC over the packet as it stands (unencrypted, or encrypted for -etm)
                 var macData = ArrayPool<byte>.Shared.Rent(8 + packetLength);
                 try
                 {
@@ -296,7 +296,7 @@ internal sealed class SshPacketEncoder : IDisposable
                 }
             }
 
-            // Append MAC to packet (MAC was calculated before encryption per RFC 4253)
+            // Append MAC to packet (calculated before encryption per RFC 4253, after it for -etm)
             if (macBuffer != null)
             {
                 Array.Copy(macBuffer, 0, packet, 4 + packetLength, macBuffer.Length);

@@ -55,11 +55,6 @@ internal sealed class SshTransport : ISshTransport
     public async ValueTask ConnectAsync(CancellationToken ct = default)
     {
         ThrowIfDisposed();
-        if (_state != SshTransportState.Disconnected || _closed != 0)
-        {
-            throw new InvalidOperationException($"Cannot connect from state {_state}");
-        }
-
         _state = SshTransportState.Connecting;
         try
         {
@@ -256,11 +251,6 @@ internal sealed class SshTransport : ISshTransport
 
             if (one[0] != (byte)'\n')
             {
-                if (line.Count == 255)
-                {
-                    throw new SshConnectionException("Identification line too long", SshDisconnectReason.ProtocolError);
-                }
-
                 line.Add(one[0]);
                 continue;
             }

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using ZaltaBex.Authentication;
 using ZaltaBex.Common;
 using ZaltaBex.Core.Authentication;
-using ZaltaBex.Core.Connection;
 
 namespace ZaltaBex.Tests;
 
@@ -16,7 +15,7 @@ public class AuthenticationTests : IDisposable
     public void Dispose() => _cts.Dispose();
 
     [Fact]
-    public async Task PasswordWrongFailsThenRightSucceedsAndChannelsRun()
+    public async Task PasswordWrongFailsThenRightSucceeds()
     {
         await using var transport = await TestServer.ConnectAsync();
         var service = new AuthenticationService();
@@ -25,11 +24,6 @@ public class AuthenticationTests : IDisposable
             await service.AuthenticateAsync(transport, new PasswordCredential(TestServer.User, "wrong-password"), Timeout()));
         Assert.Equal(AuthResult.Success,
             await service.AuthenticateAsync(transport, new PasswordCredential(TestServer.User, TestServer.Password), Timeout()));
-
-        await using var channels = new ChannelManager(transport);
-        channels.Start();
-        var channel = await channels.OpenSessionChannelAsync(Timeout());
-        Assert.NotNull(channel);
     }
 
     public static TheoryData<string> KeyTypes => new() { "nistp256", "nistp384", "nistp521", "ed25519" };

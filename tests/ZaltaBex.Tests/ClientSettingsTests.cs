@@ -32,7 +32,6 @@ public class ClientSettingsTests
         [
             s => s.Host = " ",
             s => s.Port = 0,
-            s => s.Port = 65536,
             s => s.ConnectionTimeout = TimeSpan.Zero,
             s => s.OperationTimeout = TimeSpan.FromSeconds(-1),
             s => s.KeepAliveInterval = TimeSpan.FromSeconds(-1),

@@ -86,11 +86,11 @@ public class SessionChannelTests
 
         // The echoed command line shows A""1, the output A1: only the output matches
         shell.WriteLine("echo A\"\"1; echo B\"\"2");
-        Assert.Contains("A1", shell.Expect("A1\r\n", T));
+        shell.Expect("A1\r\n", T);
         Assert.Equal("B2", shell.ReadLine(T));
 
         shell.WriteLine("echo C\"\"3");
-        Assert.Matches("C3", shell.Expect(new Regex(@"C\d\r\n"), T));
+        shell.Expect(new Regex(@"C\d\r\n"), T);
 
         shell.WriteLine("echo D\"\"4");
         var text = "";

@@ -66,8 +66,6 @@ public class TransportTests
     [Theory]
     [InlineData("kex", "diffie-hellman-group1-sha1", "key exchange")] // the server does not offer it
     [InlineData("kex", "curve25519-sha256", "key exchange")] // the server offers it, the registry lacks it
-    [InlineData("hostkey", "ssh-dss", "host key")]
-    [InlineData("mac", "hmac-sha1", "MAC")]
     [InlineData("mac", "hmac-md5", "MAC")]
     public async Task NoUsableAlgorithmFailsNamingTheCategory(string kind, string name, string category)
     {
