@@ -20,6 +20,7 @@ internal sealed class SshTransport : ISshTransport
     private SshTransportState _state;
     private int _closed;
     private bool _disposed;
+    private SshDisconnectEventArgs? _disconnecting;
 
     /// <summary>Creates a transport over a connected stream; the transport owns the stream.</summary>
     public SshTransport(ISshNetworkStream stream, ISshAlgorithmRegistry registry, SshTransportSettings settings)
@@ -175,13 +176,14 @@ internal sealed class SshTransport : ISshTransport
         writer.WriteUInt32((uint)reason);
         writer.WriteString(description);
         writer.WriteString(""); // language tag
+        _disconnecting = new SshDisconnectEventArgs(reason, description);
         try
         {
             await SendPacketAsync(message, ct).ConfigureAwait(false);
         }
         finally
         {
-            await CloseAsync(new SshDisconnectEventArgs(reason, description)).ConfigureAwait(false);
+            await CloseAsync(_disconnecting).ConfigureAwait(false);
         }
     }
 
@@ -277,7 +279,8 @@ internal sealed class SshTransport : ISshTransport
     }
 
     /// <summary>
-    /// Closes the stream once; raises <see cref="Disconnected"/> when <paramref name="args"/> is given.
+    /// Closes the stream once; raises <see cref="Disconnected"/> when <paramref name="args"/> is given, with the
+    /// caller's reason once <see cref="DisconnectAsync"/> has begun (the server may drop the connection before it ends).
     /// </summary>
     private async ValueTask CloseAsync(SshDisconnectEventArgs? args)
     {
@@ -290,7 +293,7 @@ internal sealed class SshTransport : ISshTransport
         await _stream.DisposeAsync().ConfigureAwait(false);
         if (args is not null)
         {
-            Disconnected?.Invoke(this, args);
+            Disconnected?.Invoke(this, _disconnecting ?? args);
         }
     }
 
