@@ -268,7 +268,7 @@ public sealed class ShellStream : Stream
     {
         encoding ??= Encoding.UTF8;
 
-        var line = new StringBuilder();
+        var line = new MemoryStream();
 
         var buffer = new byte[1];
         while (!ct.IsCancellationRequested)
@@ -292,10 +292,10 @@ public sealed class ShellStream : Stream
                 continue;
             }
 
-            line.Append(ch);
+            line.WriteByte(buffer[0]);
         }
 
-        return line.ToString();
+        return encoding.GetString(line.ToArray());
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ public sealed class ShellStream : Stream
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout.Value);
 
-        var received = new StringBuilder();
+        var received = new MemoryStream();
         var buffer = new byte[1024];
 
         try
@@ -352,9 +352,10 @@ public sealed class ShellStream : Stream
                     throw new TimeoutException("Channel closed before expected text appeared");
                 }
 
-                received.Append(encoding.GetString(buffer, 0, bytesRead));
+                received.Write(buffer, 0, bytesRead);
 
-                var text = received.ToString();
+                var raw = encoding.GetString(received.GetBuffer(), 0, (int)received.Length);
+                var text = raw;
                 if (stripAnsiCodes)
                 {
                     text = StripAnsiEscapeCodes(text);
@@ -362,9 +363,8 @@ public sealed class ShellStream : Stream
 
                 if (text.Contains(expected))
                 {
-                    var raw = received.ToString();
                     var at = raw.IndexOf(expected, StringComparison.Ordinal);
-                    return KeepRest(raw, at < 0 ? raw.Length : at + expected.Length, encoding);
+                    return KeepRest(received, raw, at < 0 ? raw.Length : at + expected.Length, encoding);
                 }
             }
         }
@@ -417,7 +417,7 @@ public sealed class ShellStream : Stream
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout.Value);
 
-        var received = new StringBuilder();
+        var received = new MemoryStream();
         var buffer = new byte[1024];
 
         try
@@ -430,9 +430,10 @@ public sealed class ShellStream : Stream
                     throw new TimeoutException("Channel closed before pattern matched");
                 }
 
-                received.Append(encoding.GetString(buffer, 0, bytesRead));
+                received.Write(buffer, 0, bytesRead);
 
-                var text = received.ToString();
+                var raw = encoding.GetString(received.GetBuffer(), 0, (int)received.Length);
+                var text = raw;
                 if (stripAnsiCodes)
                 {
                     text = StripAnsiEscapeCodes(text);
@@ -440,9 +441,8 @@ public sealed class ShellStream : Stream
 
                 if (pattern.IsMatch(text))
                 {
-                    var raw = received.ToString();
                     var match = pattern.Match(raw);
-                    return KeepRest(raw, match.Success ? match.Index + match.Length : raw.Length, encoding);
+                    return KeepRest(received, raw, match.Success ? match.Index + match.Length : raw.Length, encoding);
                 }
             }
         }
@@ -549,16 +549,17 @@ public sealed class ShellStream : Stream
     #region Private Methods
 
     /// <summary>
-    /// Puts the text read past a match back in front of the read buffer and returns the text up to the match.
+    /// Puts the bytes read past a match back in front of the read buffer and returns the text up to the match.
     /// </summary>
-    private string KeepRest(string received, int end, Encoding encoding)
+    private string KeepRest(MemoryStream received, string text, int end, Encoding encoding)
     {
+        var used = Math.Min(encoding.GetByteCount(text.AsSpan(0, end)), (int)received.Length);
         _readLock.Wait();
         try
         {
             var queued = _readBuffer.ToArray();
             _readBuffer.SetLength(0);
-            _readBuffer.Write(encoding.GetBytes(received[end..]));
+            _readBuffer.Write(received.GetBuffer(), used, (int)received.Length - used);
             _readBuffer.Write(queued);
         }
         finally
@@ -566,7 +567,7 @@ public sealed class ShellStream : Stream
             _readLock.Release();
         }
 
-        return received[..end];
+        return text[..end];
     }
 
     private void OnDataReceived(object? sender, ChannelDataEventArgs e)

@@ -153,11 +153,13 @@ public sealed class SshClient : IAsyncDisposable
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             _state = SshClientState.Disconnected;
+            await ReleaseOwnedTransportAsync().ConfigureAwait(false);
             throw new SshConnectionException("Connection timed out");
         }
         catch (Exception ex)
         {
             _state = SshClientState.Disconnected;
+            await ReleaseOwnedTransportAsync().ConfigureAwait(false);
             if (ex is SshException) throw;
             throw new SshConnectionException("Connection failed", ex);
         }
@@ -278,7 +280,10 @@ public sealed class SshClient : IAsyncDisposable
         }
 
         await ConnectAsync(ct).ConfigureAwait(false);
-        await AuthenticateAsync(_settings.Credential, ct).ConfigureAwait(false);
+        if (!await AuthenticateAsync(_settings.Credential, ct).ConfigureAwait(false))
+        {
+            throw new SshException("Authentication failed");
+        }
     }
 
     /// <summary>
@@ -428,6 +433,7 @@ public sealed class SshClient : IAsyncDisposable
         var ptySuccess = await channel.RequestPtyAsync(ptyRequest, ct).ConfigureAwait(false);
         if (!ptySuccess)
         {
+            await channel.CloseAsync(ct).ConfigureAwait(false);
             throw new SshException("Failed to allocate pseudo-terminal");
         }
 
@@ -559,13 +565,16 @@ public sealed class SshClient : IAsyncDisposable
 
         if (_transport != null)
         {
-            try
+            if (_ownsTransport)
             {
-                await _transport.DisposeAsync().ConfigureAwait(false);
-            }
-            catch
-            {
-                // Ignore
+                try
+                {
+                    await _transport.DisposeAsync().ConfigureAwait(false);
+                }
+                catch
+                {
+                    // Ignore
+                }
             }
 
             _transport.Disconnected -= OnTransportDisconnected;
@@ -576,6 +585,23 @@ public sealed class SshClient : IAsyncDisposable
         {
             ZaltaBex.Licensing.LicenseManager.Instance.ReleaseConnection();
         }
+    }
+
+    /// <summary>
+    /// Disposes a transport this client created, and the channel manager built on it, so a retry connects afresh.
+    /// </summary>
+    private async ValueTask ReleaseOwnedTransportAsync()
+    {
+        if (!_ownsTransport || _transport == null)
+        {
+            return;
+        }
+
+        _transport.Disconnected -= OnTransportDisconnected;
+        _transport.HostKeyReceived -= OnHostKeyReceived;
+        await _transport.DisposeAsync().ConfigureAwait(false);
+        _transport = null;
+        _channelManager = null;
     }
 
     private void OnTransportDisconnected(object? sender, SshDisconnectEventArgs e)

@@ -89,6 +89,11 @@ public class SessionChannelTests
         shell.Expect("A1\r\n", T);
         Assert.Equal("B2", shell.ReadLine(T));
 
+        // Multi-byte UTF-8 output (printf's octal escapes keep the typed line ASCII) comes back as its characters
+        shell.WriteLine("echo E\"\"5; printf 'caf\\303\\251\\n'");
+        shell.Expect("E5\r\n", T);
+        Assert.Equal("café", shell.ReadLine(T));
+
         shell.WriteLine("echo C\"\"3");
         shell.Expect(new Regex(@"C\d\r\n"), T);
 
