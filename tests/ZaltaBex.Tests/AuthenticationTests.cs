@@ -90,6 +90,13 @@ public class AuthenticationTests : IDisposable
             Assert.Equal([false], round.Echo);
         });
 
+        // A user name and an answer beyond ASCII are sized by their UTF-8 bytes: the server refuses them, nothing throws
+        await using (var transport = await TestServer.ConnectAsync())
+        {
+            var other = new KeyboardInteractiveCredential("zälta", (_, prompts, _) => prompts.Select(_ => "pässwörd").ToArray());
+            Assert.Equal(AuthResult.Failure, await service.AuthenticateAsync(transport, other, Timeout()));
+        }
+
         await using (var transport = await TestServer.ConnectAsync())
         {
             var noAnswers = new KeyboardInteractiveCredential(TestServer.User, (_, _, _) => []);

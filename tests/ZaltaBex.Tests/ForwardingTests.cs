@@ -82,6 +82,10 @@ public class ForwardingTests
         {
             await EchoAsync(stream, "through a channel stream", ct);
             await EchoAsync(stream, "and again", ct);
+
+            // The stream claims timeouts: a read that nothing answers ends after ReadTimeout
+            stream.ReadTimeout = 200;
+            Assert.ThrowsAny<OperationCanceledException>(() => stream.Read(new byte[1], 0, 1));
         }
 
         var unused = new TcpListener(IPAddress.Loopback, 0);

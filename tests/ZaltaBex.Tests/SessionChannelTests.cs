@@ -1,7 +1,10 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using ZaltaBex.Authentication;
 using ZaltaBex.Client;
 using ZaltaBex.Connection;
+using ZaltaBex.Core.Authentication;
+using ZaltaBex.Core.Connection;
 
 namespace ZaltaBex.Tests;
 
@@ -116,6 +119,23 @@ public class SessionChannelTests
         shell.WriteLine("exit");
         shell.Dispose();
         await AssertNoChannelsAsync(c);
+    }
+
+    [Fact]
+    public async Task OpenWaitingForAReplyFailsWhenTheConnectionIsGone()
+    {
+        await using var transport = await TestServer.ConnectAsync();
+        await new AuthenticationService().AuthenticateAsync(transport, new PasswordCredential(TestServer.User, TestServer.Password));
+        var channels = new ChannelManager(transport);
+
+        // The open is sent before the receive loop starts, and the connection is gone before the loop reads its reply
+        var open = channels.OpenSessionChannelAsync().AsTask();
+        await Task.Delay(100);
+        await transport.DisposeAsync();
+        channels.Start();
+        var error = await Record.ExceptionAsync(() => open.WaitAsync(T));
+        Assert.NotNull(error);
+        Assert.IsNotType<TimeoutException>(error);
     }
 
     [Fact]

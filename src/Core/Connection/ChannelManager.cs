@@ -280,11 +280,17 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         {
             // Normal shutdown
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Connection closed or broken
+            // Connection closed or broken: no reply will come to what still waits for one
             foreach (var channel in _channels.Values)
                 channel.HandleClose();
+            foreach (var tcs in _channelOpenCompletions.Values)
+                tcs.TrySetException(ex);
+            foreach (var tcs in _requestCompletions.Values)
+                tcs.TrySetException(ex);
+            while (_globalRequestCompletions.TryDequeue(out var tcs))
+                tcs.TrySetException(ex);
         }
     }
 

@@ -23,6 +23,8 @@ public sealed class ChannelStream : Stream
     public override bool CanSeek => false;
     public override bool CanWrite => true;
     public override bool CanTimeout => true;
+    public override int ReadTimeout { get; set; } = Timeout.Infinite;
+    public override int WriteTimeout { get; set; } = Timeout.Infinite;
     public override long Length => throw new NotSupportedException("Length is not supported for SSH channels");
     public override long Position
     {
@@ -48,7 +50,8 @@ public sealed class ChannelStream : Stream
         if (count < 0 || offset + count > buffer.Length) throw new ArgumentOutOfRangeException(nameof(count));
 
         var memory = new Memory<byte>(buffer, offset, count);
-        return _channel.ReadAsync(memory).AsTask().GetAwaiter().GetResult();
+        using var timeout = new CancellationTokenSource(ReadTimeout);
+        return _channel.ReadAsync(memory, timeout.Token).AsTask().GetAwaiter().GetResult();
     }
 
     public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
@@ -73,7 +76,8 @@ public sealed class ChannelStream : Stream
         if (count < 0 || offset + count > buffer.Length) throw new ArgumentOutOfRangeException(nameof(count));
 
         var memory = new ReadOnlyMemory<byte>(buffer, offset, count);
-        _channel.WriteAsync(memory).AsTask().GetAwaiter().GetResult();
+        using var timeout = new CancellationTokenSource(WriteTimeout);
+        _channel.WriteAsync(memory, timeout.Token).AsTask().GetAwaiter().GetResult();
     }
 
     public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)

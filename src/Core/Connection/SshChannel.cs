@@ -19,6 +19,7 @@ internal abstract class SshChannel : ISshChannel
     private SshChannelState _state;
     private uint _localWindowSize;
     private uint _remoteWindowSize;
+    private uint _remoteMaxPacketSize;
     private readonly Channel<ReadOnlyMemory<byte>> _dataQueue;
     private readonly Channel<(uint DataType, ReadOnlyMemory<byte> Data)> _extendedDataQueue;
     private readonly SemaphoreSlim _windowSemaphore = new(1, 1);
@@ -152,6 +153,7 @@ internal abstract class SshChannel : ISshChannel
         lock (_stateLock)
         {
             _remoteWindowSize = remoteWindowSize;
+            _remoteMaxPacketSize = remoteMaxPacketSize;
             _state = SshChannelState.Open;
         }
     }
@@ -350,7 +352,7 @@ internal abstract class SshChannel : ISshChannel
                 }
 
                 // Calculate chunk size
-                var maxChunkSize = Math.Min((uint)MaxPacketSize, remoteWindow);
+                var maxChunkSize = Math.Min(_remoteMaxPacketSize, remoteWindow);
                 var chunkSize = (int)Math.Min(maxChunkSize, (uint)(data.Length - offset));
 
                 // Send data packet
@@ -383,7 +385,7 @@ internal abstract class SshChannel : ISshChannel
         ReadOnlyMemory<byte> data,
         CancellationToken ct = default)
     {
-        if (State != SshChannelState.Open)
+        if (State != SshChannelState.Open && State != SshChannelState.RemoteEof)
             throw new SshChannelException("Channel is not open", LocalChannelId);
 
         // Similar to WriteAsync but with extended data
@@ -408,7 +410,7 @@ internal abstract class SshChannel : ISshChannel
                     }
                 }
 
-                var maxChunkSize = Math.Min((uint)MaxPacketSize, remoteWindow);
+                var maxChunkSize = Math.Min(_remoteMaxPacketSize, remoteWindow);
                 var chunkSize = (int)Math.Min(maxChunkSize, (uint)(data.Length - offset));
 
                 var payloadBuffer = new byte[13 + chunkSize]; // 1 byte msg type + 4 bytes channel ID + 4 bytes data type + 4 bytes string length + chunk
