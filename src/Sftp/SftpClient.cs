@@ -403,6 +403,17 @@ public sealed class SftpClient : IAsyncDisposable
                 offset += read;
             }
 
+            // The size from the server may be missing or too small (it stays 0 when the stat fails): read on to the end
+            if (offset == buffer.Length)
+            {
+                using var rest = new MemoryStream();
+                await stream.CopyToAsync(rest, ct).ConfigureAwait(false);
+                if (rest.Length > 0)
+                {
+                    return [.. buffer, .. rest.ToArray()];
+                }
+            }
+
             // Trim if needed
             if (offset < buffer.Length)
             {
@@ -904,7 +915,7 @@ public sealed class SftpClient : IAsyncDisposable
 
             await CopyWithProgressAsync(remoteStream, localStream, transferSize, fileName,
                 progress, ct, startOffset, options.BufferSize).ConfigureAwait(false);
-            await localStream.FlushAsync(ct).ConfigureAwait(false); // a later flush would change the times set below
+            await localStream.DisposeAsync().ConfigureAwait(false); // closed first: an open file could refuse, or a later flush change, the times set below
 
             // Preserve timestamps if requested
             if (options.PreserveTimestamps)
@@ -1123,7 +1134,7 @@ public sealed class SftpClient : IAsyncDisposable
         }
 
         // Get list of remote files
-        var remoteFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var remoteFiles = new HashSet<string>(StringComparer.Ordinal);
         try
         {
             var remoteEntries = await ListDirectoryAsync(remoteDirectory, ct).ConfigureAwait(false);
@@ -1297,7 +1308,8 @@ public sealed class SftpClient : IAsyncDisposable
         var startTime = DateTime.UtcNow;
         int bytesRead;
 
-        var remaining = totalBytes;
+        // A total of 0 may be a size the server did not give: copy to the end of the source then
+        var remaining = totalBytes == 0 ? long.MaxValue : totalBytes;
         while (remaining > 0 &&
                (bytesRead = await source.ReadAsync(buffer, 0, (int)Math.Min(buffer.Length, remaining), ct).ConfigureAwait(false)) > 0)
         {

@@ -311,11 +311,11 @@ public ref struct SftpDataReader
             long accessTime = ReadInt64();
             uint _accessTimeReserved = 0;
 
-            // Per RFC: if SubsecondTimes flag and version >= 5, read extra uint32 for access time sub-second nanoseconds (always read to keep stream synchronised)
-            if (version >= 5 && (flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
+            // Per RFC: if SubsecondTimes flag, read extra uint32 for access time sub-second nanoseconds (always read to keep stream synchronised)
+            if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
-                // The nanosecond field is present only when the flag and the version both allow
-                // it. Reading it whenever it is present keeps the following fields aligned.
+                // The nanosecond field is present whenever the flag is set (version 4 defines it too).
+                // Reading it whenever it is present keeps the following fields aligned.
                 _accessTimeReserved = ReadUInt32();
             }
 
@@ -333,8 +333,8 @@ public ref struct SftpDataReader
             long createTime = ReadInt64();
             uint _createTimeReserved = 0;
 
-            // Per RFC: if SubsecondTimes flag and version >= 5, read extra uint32 for create time sub-second nanoseconds (always read to keep stream synchronised)
-            if (version >= 5 && (flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
+            // Per RFC: if SubsecondTimes flag, read extra uint32 for create time sub-second nanoseconds (always read to keep stream synchronised)
+            if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
                 _createTimeReserved = ReadUInt32();
             }
@@ -349,8 +349,8 @@ public ref struct SftpDataReader
             long modifyTime = ReadInt64();
             uint _modifyTimeReserved = 0;
 
-            // Per RFC: if SubsecondTimes flag and version >= 5, read extra uint32 for modify sub-second nanoseconds (always read to keep stream synchronised)
-            if (version >= 5 && (flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
+            // Per RFC: if SubsecondTimes flag, read extra uint32 for modify sub-second nanoseconds (always read to keep stream synchronised)
+            if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
                 _modifyTimeReserved = ReadUInt32();
             }

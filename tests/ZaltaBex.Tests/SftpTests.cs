@@ -154,6 +154,12 @@ public class SftpTests
         up.AssertEndsAt(data.Length, 0);
         down.AssertEndsAt(data.Length, 0);
 
+        // stat gives /proc files a size of 0, as a stream's Length stays 0 when the size is missing: still read whole
+        var proc = File.ReadAllBytes("/proc/version");
+        Assert.Equal(proc, await r.Sftp.ReadAllBytesAsync("/proc/version", _ct));
+        await r.Sftp.DownloadFileAsync("/proc/version", r.L("proc"), new Reports(), _ct);
+        Assert.Equal(proc, File.ReadAllBytes(r.L("proc")));
+
         // Resume: the partial target keeps its first part (zeros here) and gets the rest.
         var resumed = new byte[data.Length];
         data.AsSpan(70_000).CopyTo(resumed.AsSpan(70_000));
