@@ -307,8 +307,8 @@ internal sealed class SshPacketDecoder : IDisposable
 
             if (_decompression != null && _decompression.Name != "none")
             {
-                // Estimate decompressed size (times 10 is a reasonable estimate)
-                decompressedBuffer = ArrayPool<byte>.Shared.Rent(payloadLength * 10);
+                // A decompressed payload is no larger than the largest packet accepted, however well it compressed
+                decompressedBuffer = ArrayPool<byte>.Shared.Rent(_maxPacketSize);
                 int decompressedLength = _decompression.Decompress(payload, decompressedBuffer);
                 finalPayload = decompressedBuffer.AsSpan(0, decompressedLength);
             }
