@@ -104,7 +104,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         try
         {
             // Build extended data
-            var buffer = new byte[4 + host.Length + 4 + 4 + originatorIp.Length + 4];
+            var buffer = new byte[4 + System.Text.Encoding.UTF8.GetByteCount(host) + 4 + 4 + System.Text.Encoding.UTF8.GetByteCount(originatorIp) + 4];
             var writer = new SshDataWriter(buffer);
             writer.WriteString(host);
             writer.WriteUInt32((uint)port);
@@ -126,7 +126,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         if (string.IsNullOrEmpty(bindAddress))
             throw new ArgumentNullException(nameof(bindAddress));
 
-        var data = new byte[4 + bindAddress.Length + 4];
+        var data = new byte[4 + System.Text.Encoding.UTF8.GetByteCount(bindAddress) + 4];
         var writer = new SshDataWriter(data);
         writer.WriteString(bindAddress);
         writer.WriteUInt32(bindPort);
@@ -142,7 +142,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         if (string.IsNullOrEmpty(bindAddress))
             throw new ArgumentNullException(nameof(bindAddress));
 
-        var data = new byte[4 + bindAddress.Length + 4];
+        var data = new byte[4 + System.Text.Encoding.UTF8.GetByteCount(bindAddress) + 4];
         var writer = new SshDataWriter(data);
         writer.WriteString(bindAddress);
         writer.WriteUInt32(bindPort);
@@ -561,7 +561,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         else
         {
             var failureMessage = args.RejectMessage ?? "Channel open rejected";
-            var failureBuffer = new byte[5 + 4 + 4 + failureMessage.Length + 4 + 0];
+            var failureBuffer = new byte[5 + 4 + 4 + System.Text.Encoding.UTF8.GetByteCount(failureMessage) + 4 + 0];
             var failureWriter = new SshDataWriter(failureBuffer);
             failureWriter.WriteByte((byte)SshConnMessageType.ChannelOpenFailure);
             failureWriter.WriteUInt32(senderChannel);
