@@ -113,8 +113,8 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If file does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
-    /// <exception cref="SftpFileExistsException">If file exists and FileMode.CreateNew was specified.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
+    /// <exception cref="SftpPathExistsException">If file exists and FileMode.CreateNew was specified.</exception>
     /// <exception cref="SftpException">If the SFTP operation fails.</exception>
     public async ValueTask<SftpFileStream> OpenFileAsync(
         string path,
@@ -165,7 +165,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <returns>A SftpFileStream opened for reading.</returns>
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="SftpFileNotFoundException">If file does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     public ValueTask<SftpFileStream> OpenReadAsync(string path, CancellationToken ct = default)
     {
         return OpenFileAsync(path, FileMode.Open, FileAccess.Read, ct);
@@ -178,7 +178,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <param name="ct">Cancellation token.</param>
     /// <returns>A SftpFileStream opened for writing.</returns>
     /// <exception cref="ArgumentNullException">If path is null.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     public ValueTask<SftpFileStream> OpenWriteAsync(string path, CancellationToken ct = default)
     {
         return OpenFileAsync(path, FileMode.Create, FileAccess.Write, ct);
@@ -466,7 +466,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If file does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask DeleteFileAsync(string path, CancellationToken ct = default)
     {
@@ -483,8 +483,8 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If paths are null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If source does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
-    /// <exception cref="SftpFileExistsException">If destination already exists.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
+    /// <exception cref="SftpPathExistsException">If destination already exists.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask RenameAsync(string oldPath, string newPath, CancellationToken ct = default)
     {
@@ -502,8 +502,8 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If paths are null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If source does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
-    /// <exception cref="SftpFileExistsException">If destination exists and overwrite is false.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
+    /// <exception cref="SftpPathExistsException">If destination exists and overwrite is false.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask RenameAsync(string oldPath, string newPath, bool overwrite, CancellationToken ct = default)
     {
@@ -554,7 +554,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If parameters are null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If file does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask SetAttributesAsync(
         string path,
@@ -573,7 +573,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <returns>True if the path exists; otherwise false.</returns>
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask<bool> ExistsAsync(string path, CancellationToken ct = default)
     {
@@ -650,7 +650,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpPathExistsException">If directory already exists.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask CreateDirectoryAsync(string path, CancellationToken ct = default)
     {
@@ -667,7 +667,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpPathExistsException">If directory already exists.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask CreateDirectoryAsync(string path, uint permissions, CancellationToken ct = default)
     {
@@ -685,7 +685,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If directory does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails (e.g., directory not empty).</exception>
     public async ValueTask DeleteDirectoryAsync(string path, CancellationToken ct = default)
     {
@@ -702,7 +702,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If directory does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask<IReadOnlyList<SftpDirectoryEntry>> ListDirectoryAsync(string path, CancellationToken ct = default)
     {
@@ -738,7 +738,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If directory does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async IAsyncEnumerable<SftpDirectoryEntry> EnumerateDirectoryAsync(
         string path,
@@ -775,7 +775,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If directory does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask<IReadOnlyList<SftpFileInfo>> ListDirectoryInfoAsync(string path, CancellationToken ct = default)
     {
@@ -801,7 +801,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If path is null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpFileNotFoundException">If directory does not exist.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async IAsyncEnumerable<SftpFileInfo> EnumerateDirectoryInfoAsync(
         string path,
@@ -828,7 +828,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <exception cref="ArgumentNullException">If parameters are null.</exception>
     /// <exception cref="ObjectDisposedException">If client is disposed.</exception>
     /// <exception cref="SftpPathExistsException">If link path already exists.</exception>
-    /// <exception cref="SftpPermissionException">If permission is denied.</exception>
+    /// <exception cref="SftpPermissionDeniedException">If permission is denied.</exception>
     /// <exception cref="SftpException">If the operation fails.</exception>
     public async ValueTask CreateSymbolicLinkAsync(string linkPath, string targetPath, CancellationToken ct = default)
     {
@@ -1229,7 +1229,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <param name="path">The path to get filesystem info for.</param>
     /// <param name="ct">Cancellation token.</param>
     /// <returns>Filesystem statistics.</returns>
-    /// <exception cref="SftpExtensionNotSupportedException">If statvfs extension is not supported.</exception>
+    /// <exception cref="SftpException">If statvfs extension is not supported.</exception>
     public async ValueTask<SftpStatVfs> GetFilesystemInfoAsync(string path, CancellationToken ct = default)
     {
         ThrowIfDisposed();
@@ -1242,7 +1242,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <param name="existingPath">Path to the existing file.</param>
     /// <param name="newPath">Path for the new hard link.</param>
     /// <param name="ct">Cancellation token.</param>
-    /// <exception cref="SftpExtensionNotSupportedException">If hardlink extension is not supported.</exception>
+    /// <exception cref="SftpException">If hardlink extension is not supported.</exception>
     public async ValueTask CreateHardLinkAsync(string existingPath, string newPath, CancellationToken ct = default)
     {
         ThrowIfDisposed();
@@ -1255,7 +1255,7 @@ public sealed class SftpClient : IAsyncDisposable
     /// <param name="oldPath">Current path.</param>
     /// <param name="newPath">New path.</param>
     /// <param name="ct">Cancellation token.</param>
-    /// <exception cref="SftpExtensionNotSupportedException">If posix-rename extension is not supported.</exception>
+    /// <exception cref="SftpException">If posix-rename extension is not supported.</exception>
     public async ValueTask PosixRenameAsync(string oldPath, string newPath, CancellationToken ct = default)
     {
         ThrowIfDisposed();

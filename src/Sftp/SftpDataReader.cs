@@ -124,8 +124,7 @@ public ref struct SftpDataReader
     {
         // The cast keeps all 64 bits and reinterprets them as two's complement. For example,
         // 0xFFFFFFFFFFFFFFFF becomes -1, so times before 1970 survive the round trip.
-        ulong unsigned = ReadUInt64();
-        return (long)unsigned;
+        return (long)ReadUInt64();
     }
 
     /// <summary>
@@ -239,8 +238,8 @@ public ref struct SftpDataReader
             uint modifyTime = ReadUInt32();
             // Any uint32 seconds value lies within DateTimeOffset's range, so these conversions
             // cannot throw.
-            attrs.AccessTime = DateTimeOffset.FromUnixTimeSeconds((long)accessTime);
-            attrs.ModifyTime = DateTimeOffset.FromUnixTimeSeconds((long)modifyTime);
+            attrs.AccessTime = DateTimeOffset.FromUnixTimeSeconds(accessTime);
+            attrs.ModifyTime = DateTimeOffset.FromUnixTimeSeconds(modifyTime);
         }
 
         // Each extended pair is a name string followed by a binary data string.
@@ -309,21 +308,21 @@ public ref struct SftpDataReader
             // FromUnixTimeSeconds throw ArgumentOutOfRangeException, not
             // InvalidOperationException.
             long accessTime = ReadInt64();
-            uint _accessTimeReserved = 0;
+            uint accessNanoseconds = 0;
 
             // Per RFC: if SubsecondTimes flag, read extra uint32 for access time sub-second nanoseconds (always read to keep stream synchronised)
             if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
                 // The nanosecond field is present whenever the flag is set (version 4 defines it too).
                 // Reading it whenever it is present keeps the following fields aligned.
-                _accessTimeReserved = ReadUInt32();
+                accessNanoseconds = ReadUInt32();
             }
 
             attrs.AccessTime = DateTimeOffset.FromUnixTimeSeconds(accessTime);
             // Nanoseconds become ticks by integer division by 100, because one tick is 100 ns. For
             // example, 500,000,000 ns becomes 5,000,000 ticks, which is 0.5 s. Anything below 100
             // ns is truncated.
-            attrs.AccessTime = attrs.AccessTime.Value.AddTicks(_accessTimeReserved / 100);
+            attrs.AccessTime = attrs.AccessTime.Value.AddTicks(accessNanoseconds / 100);
         }
 
         // The create time uses the same seconds-plus-optional-nanoseconds encoding as the access
@@ -331,32 +330,32 @@ public ref struct SftpDataReader
         if ((flags & SftpFileAttributeFlags.CreateTime) != 0)
         {
             long createTime = ReadInt64();
-            uint _createTimeReserved = 0;
+            uint createNanoseconds = 0;
 
             // Per RFC: if SubsecondTimes flag, read extra uint32 for create time sub-second nanoseconds (always read to keep stream synchronised)
             if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
-                _createTimeReserved = ReadUInt32();
+                createNanoseconds = ReadUInt32();
             }
 
             attrs.CreateTime = DateTimeOffset.FromUnixTimeSeconds(createTime);
-            attrs.CreateTime = attrs.CreateTime.Value.AddTicks(_createTimeReserved / 100);
+            attrs.CreateTime = attrs.CreateTime.Value.AddTicks(createNanoseconds / 100);
         }
 
         // In this layout the modify time has its own flag, separate from the access time.
         if ((flags & SftpFileAttributeFlags.ModifyTime) != 0)
         {
             long modifyTime = ReadInt64();
-            uint _modifyTimeReserved = 0;
+            uint modifyNanoseconds = 0;
 
             // Per RFC: if SubsecondTimes flag, read extra uint32 for modify sub-second nanoseconds (always read to keep stream synchronised)
             if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
-                _modifyTimeReserved = ReadUInt32();
+                modifyNanoseconds = ReadUInt32();
             }
 
             attrs.ModifyTime = DateTimeOffset.FromUnixTimeSeconds(modifyTime);
-            attrs.ModifyTime = attrs.ModifyTime.Value.AddTicks(_modifyTimeReserved / 100);
+            attrs.ModifyTime = attrs.ModifyTime.Value.AddTicks(modifyNanoseconds / 100);
         }
 
         // ChangeTime: only present for v6+ AND when ChangeTime flag is set
@@ -365,16 +364,16 @@ public ref struct SftpDataReader
             // The version check is already part of the enclosing condition, so the nanosecond
             // check below tests only the flag.
             long changeTime = ReadInt64();
-            uint _changeTimeReserved = 0;
+            uint changeNanoseconds = 0;
 
             // If SubsecondTimes flag is set, read extra uint32 for change sub-second nanoseconds (always read to keep stream synchronised)
             if ((flags & SftpFileAttributeFlags.SubsecondTimes) != 0)
             {
-                _changeTimeReserved = ReadUInt32();
+                changeNanoseconds = ReadUInt32();
             }
 
             attrs.ChangeTime = DateTimeOffset.FromUnixTimeSeconds(changeTime);
-            attrs.ChangeTime = attrs.ChangeTime.Value.AddTicks(_changeTimeReserved / 100);
+            attrs.ChangeTime = attrs.ChangeTime.Value.AddTicks(changeNanoseconds / 100);
         }
 
         if ((flags & SftpFileAttributeFlags.Extended) != 0)

@@ -122,8 +122,7 @@ public ref struct SftpDataWriter
     {
         // Two's-complement reinterpretation. For example, -1 is written as eight 0xFF bytes, and
         // ReadInt64 restores it.
-        ulong unsigned = (ulong)value;
-        WriteUInt64(unsigned);
+        WriteUInt64((ulong)value);
     }
 
     /// <summary>

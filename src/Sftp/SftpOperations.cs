@@ -36,7 +36,7 @@ internal sealed class SftpOperations
     /// <summary>Opens a file (SSH_FXP_OPEN) and returns its handle.</summary>
     public async ValueTask<byte[]> OpenAsync(string path, SftpOpenFlags flags, SftpFileAttributes? attrs = null, CancellationToken ct = default)
     {
-        var reply = await SendAsync(FxpOpen, FxpHandle, path, S(path) + 4 + A(attrs), (ref SftpDataWriter w) =>
+        var reply = await SendAsync(FxpOpen, FxpHandle, path, MaxStringSize(path) + 4 + MaxAttributesSize(attrs), (ref SftpDataWriter w) =>
         {
             w.WriteString(path);
             w.WriteUInt32((uint)flags);
@@ -111,7 +111,7 @@ internal sealed class SftpOperations
 
     /// <summary>Sets the attributes of an open handle (SSH_FXP_FSETSTAT).</summary>
     public async ValueTask FSetStatAsync(byte[] handle, SftpFileAttributes attrs, CancellationToken ct) =>
-        await SendAsync(FxpFSetStat, FxpStatus, null, 4 + handle.Length + A(attrs), (ref SftpDataWriter w) =>
+        await SendAsync(FxpFSetStat, FxpStatus, null, 4 + handle.Length + MaxAttributesSize(attrs), (ref SftpDataWriter w) =>
         {
             w.WriteBinaryString(handle);
             w.WriteAttributesV3(attrs);
@@ -127,7 +127,7 @@ internal sealed class SftpOperations
 
     /// <summary>Sets the attributes of a path (SSH_FXP_SETSTAT).</summary>
     public async ValueTask SetStatAsync(string path, SftpFileAttributes attrs, CancellationToken ct) =>
-        await SendAsync(FxpSetStat, FxpStatus, path, S(path) + A(attrs), (ref SftpDataWriter w) =>
+        await SendAsync(FxpSetStat, FxpStatus, path, MaxStringSize(path) + MaxAttributesSize(attrs), (ref SftpDataWriter w) =>
         {
             w.WriteString(path);
             w.WriteAttributesV3(attrs);
@@ -158,7 +158,7 @@ internal sealed class SftpOperations
 
     /// <summary>Creates a directory (SSH_FXP_MKDIR).</summary>
     public async ValueTask MkDirAsync(string path, SftpFileAttributes? attrs = null, CancellationToken ct = default) =>
-        await SendAsync(FxpMkDir, FxpStatus, path, S(path) + A(attrs), (ref SftpDataWriter w) =>
+        await SendAsync(FxpMkDir, FxpStatus, path, MaxStringSize(path) + MaxAttributesSize(attrs), (ref SftpDataWriter w) =>
         {
             w.WriteString(path);
             w.WriteAttributesV3(attrs ?? new SftpFileAttributes());
@@ -183,25 +183,25 @@ internal sealed class SftpOperations
     public async ValueTask<SftpStatVfs> StatVfsAsync(string path, CancellationToken ct)
     {
         const string name = "statvfs@openssh.com";
-        var reply = await SendAsync(FxpExtended, FxpExtendedReply, path, S(name) + S(path), (ref SftpDataWriter w) =>
+        var reply = await SendAsync(FxpExtended, FxpExtendedReply, path, MaxStringSize(name) + MaxStringSize(path), (ref SftpDataWriter w) =>
         {
             w.WriteString(name);
             w.WriteString(path);
         }, ct).ConfigureAwait(false);
-        var r = new SftpDataReader(reply!.AsSpan(5));
+        var reader = new SftpDataReader(reply!.AsSpan(5));
         return new SftpStatVfs
         {
-            BlockSize = r.ReadUInt64(),
-            FragmentSize = r.ReadUInt64(),
-            Blocks = r.ReadUInt64(),
-            FreeBlocks = r.ReadUInt64(),
-            AvailableBlocks = r.ReadUInt64(),
-            Files = r.ReadUInt64(),
-            FreeFiles = r.ReadUInt64(),
-            AvailableFiles = r.ReadUInt64(),
-            FileSystemId = r.ReadUInt64(),
-            Flags = r.ReadUInt64(),
-            MaxNameLength = r.ReadUInt64(),
+            BlockSize = reader.ReadUInt64(),
+            FragmentSize = reader.ReadUInt64(),
+            Blocks = reader.ReadUInt64(),
+            FreeBlocks = reader.ReadUInt64(),
+            AvailableBlocks = reader.ReadUInt64(),
+            Files = reader.ReadUInt64(),
+            FreeFiles = reader.ReadUInt64(),
+            AvailableFiles = reader.ReadUInt64(),
+            FileSystemId = reader.ReadUInt64(),
+            Flags = reader.ReadUInt64(),
+            MaxNameLength = reader.ReadUInt64(),
         };
     }
 
@@ -253,7 +253,7 @@ internal sealed class SftpOperations
 
     /// <summary>A request whose body is one path.</summary>
     private ValueTask<byte[]?> PathAsync(byte type, byte expected, string path, CancellationToken ct) =>
-        SendAsync(type, expected, path, S(path), (ref SftpDataWriter w) => w.WriteString(path), ct);
+        SendAsync(type, expected, path, MaxStringSize(path), (ref SftpDataWriter w) => w.WriteString(path), ct);
 
     /// <summary>A request whose body is one handle.</summary>
     private ValueTask<byte[]?> HandleAsync(byte type, byte expected, byte[] handle, CancellationToken ct) =>
@@ -262,7 +262,7 @@ internal sealed class SftpOperations
     /// <summary>A request (or, with <paramref name="extension"/>, an extended request) whose body is two paths, answered by a status.</summary>
     private ValueTask<byte[]?> TwoPathsAsync(byte type, string? extension, string first, string second, CancellationToken ct,
         string? existsPath = null) =>
-        SendAsync(type, FxpStatus, first, (extension is null ? 0 : S(extension)) + S(first) + S(second), (ref SftpDataWriter w) =>
+        SendAsync(type, FxpStatus, first, (extension is null ? 0 : MaxStringSize(extension)) + MaxStringSize(first) + MaxStringSize(second), (ref SftpDataWriter w) =>
         {
             if (extension != null)
             {
@@ -302,9 +302,9 @@ internal sealed class SftpOperations
     }
 
     /// <summary>Upper bound of the encoded size of a string.</summary>
-    private static int S(string value) => 4 + Encoding.UTF8.GetMaxByteCount(value.Length);
+    private static int MaxStringSize(string value) => 4 + Encoding.UTF8.GetMaxByteCount(value.Length);
 
     /// <summary>Upper bound of the encoded size of version 3 attributes.</summary>
-    private static int A(SftpFileAttributes? attrs) =>
-        36 + (attrs?.ExtendedAttributes?.Sum(e => S(e.Key) + 4 + e.Value.Length) ?? 0);
+    private static int MaxAttributesSize(SftpFileAttributes? attrs) =>
+        36 + (attrs?.ExtendedAttributes?.Sum(e => MaxStringSize(e.Key) + 4 + e.Value.Length) ?? 0);
 }

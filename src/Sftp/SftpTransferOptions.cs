@@ -8,7 +8,7 @@ public sealed class SftpTransferOptions
     /// <summary>
     /// Buffer size for transfers. Default is 32KB.
     /// </summary>
-    public int BufferSize { get; set; } = 32768;
+    public int BufferSize { get; set; } = SftpClient.DefaultBufferSize;
     
     /// <summary>
     /// Whether to verify transfer integrity.
