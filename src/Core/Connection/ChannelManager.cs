@@ -231,8 +231,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
         if (!_channels.TryGetValue(localChannelId, out var channel))
             throw new SshChannelException("Channel not found", localChannelId);
 
-        var totalSize = 5 + 4 + requestType.Length + 1 + data.Length;
-        var buffer = new byte[totalSize];
+        var buffer = new byte[5 + 4 + requestType.Length + 1 + data.Length];
 
         var writer = new SshDataWriter(buffer);
         writer.WriteByte((byte)SshConnMessageType.ChannelRequest);
@@ -565,7 +564,7 @@ public sealed class ChannelManager : IChannelManager, IAsyncDisposable
             var failureWriter = new SshDataWriter(failureBuffer);
             failureWriter.WriteByte((byte)SshConnMessageType.ChannelOpenFailure);
             failureWriter.WriteUInt32(senderChannel);
-            failureWriter.WriteUInt32((uint)args.RejectReason);
+            failureWriter.WriteUInt32(args.RejectReason);
             failureWriter.WriteString(failureMessage);
             failureWriter.WriteString(""); // language tag
 

@@ -7,7 +7,7 @@ using ZaltaBex.Connection;
 namespace ZaltaBex.Core.Connection;
 
 /// <summary>
-/// Stream adapter for SSH channel To consume easily.
+/// Stream adapter over an SSH channel.
 /// </summary>
 public sealed class ChannelStream : Stream
 {

@@ -256,7 +256,7 @@ internal abstract class SshChannel : ISshChannel
 
         var payloadBuffer = new byte[9]; // 1 byte msg type + 4 bytes channel ID + 4 bytes bytes to add
         var writer = new SshDataWriter(payloadBuffer);
-        writer.WriteByte(93); // SSH_MSG_CHANNEL_WINDOW_ADJUST
+        writer.WriteByte((byte)SshConnMessageType.ChannelWindowAdjust);
         writer.WriteUInt32(RemoteChannelId);
         writer.WriteUInt32(windowAdjustAmount);
 
@@ -270,7 +270,7 @@ internal abstract class SshChannel : ISshChannel
 
     #endregion
 
-    #region IChannelStream Implementation
+    #region Data Transfer
 
     /// <inheritdoc />
     public virtual async ValueTask<int> ReadAsync(
@@ -358,7 +358,7 @@ internal abstract class SshChannel : ISshChannel
                 // Send data packet
                 var payloadBuffer = new byte[9 + chunkSize]; // 1 byte msg type + 4 bytes channel ID + 4 bytes string length + chunk
                 var writer = new SshDataWriter(payloadBuffer);
-                writer.WriteByte(94); // SSH_MSG_CHANNEL_DATA
+                writer.WriteByte((byte)SshConnMessageType.ChannelData);
                 writer.WriteUInt32(RemoteChannelId);
                 writer.WriteString(data.Slice(offset, chunkSize).Span);
 
@@ -415,7 +415,7 @@ internal abstract class SshChannel : ISshChannel
 
                 var payloadBuffer = new byte[13 + chunkSize]; // 1 byte msg type + 4 bytes channel ID + 4 bytes data type + 4 bytes string length + chunk
                 var writer = new SshDataWriter(payloadBuffer);
-                writer.WriteByte(95); // SSH_MSG_CHANNEL_EXTENDED_DATA
+                writer.WriteByte((byte)SshConnMessageType.ChannelExtendedData);
                 writer.WriteUInt32(RemoteChannelId);
                 writer.WriteUInt32(dataType);
                 writer.WriteString(data.Slice(offset, chunkSize).Span);
@@ -444,7 +444,7 @@ internal abstract class SshChannel : ISshChannel
 
         var payloadBuffer = new byte[5]; // 1 byte msg type + 4 bytes channel ID
         var writer = new SshDataWriter(payloadBuffer);
-        writer.WriteByte(96); // SSH_MSG_CHANNEL_EOF
+        writer.WriteByte((byte)SshConnMessageType.ChannelEof);
         writer.WriteUInt32(RemoteChannelId);
 
         await SendToTransportAsync(payloadBuffer, ct).ConfigureAwait(false);
@@ -463,7 +463,7 @@ internal abstract class SshChannel : ISshChannel
 
         var payloadBuffer = new byte[5]; // 1 byte msg type + 4 bytes channel ID
         var writer = new SshDataWriter(payloadBuffer);
-        writer.WriteByte(97); // SSH_MSG_CHANNEL_CLOSE
+        writer.WriteByte((byte)SshConnMessageType.ChannelClose);
         writer.WriteUInt32(RemoteChannelId);
 
         await SendToTransportAsync(payloadBuffer, ct).ConfigureAwait(false);
