@@ -6,7 +6,7 @@ namespace ZaltaBex.Primitives;
 
 /// <summary>
 /// SSH binary protocol helpers for encoding and decoding data according to RFC 4251.
-/// Provides utility methods for SSH packet sequencing, data encoding, and cryptographic operations.
+/// Provides utility methods for data encoding and cryptographic operations.
 /// </summary>
 internal static class SshBinaryHelpers
 {
@@ -162,7 +162,7 @@ internal static class SshBinaryHelpers
             {
                 rng.GetBytes(random);
 
-                random[random.Length - 1] &= (byte)0x7F;
+                random[random.Length - 1] &= 0x7F;
 
                 result = new BigInteger(random);
             } while (result <= 1 || result >= max);

@@ -7,13 +7,13 @@ namespace ZaltaBex.Transport;
 
 /// <summary>
 /// Negotiates encryption algorithms between client and server per RFC 4253 Section 7.1.
-/// Implements actual negotiation logic by finding first matching algorithm.
+/// Implements negotiation logic by finding first matching algorithm.
 /// </summary>
 internal static class AlgorithmNegotiator
 {
     /// <summary>
     /// Negotiates algorithms by finding common algorithms between client and server KEXINIT messages.
-    /// Implements actual RFC 4253 Section 7.1 algorithm selection.
+    /// Implements RFC 4253 Section 7.1 algorithm selection.
     /// </summary>
     /// <param name="clientKexInit">Client's KEXINIT message.</param>
     /// <param name="serverKexInit">Server's KEXINIT message.</param>

@@ -70,7 +70,7 @@ internal sealed class KexInitMessage
     public string[] LanguagesServerToClient { get; }
 
     /// <summary>
-    /// Gets a value indicating whether true if a key exchange packet follows this packet.
+    /// Gets a value indicating whether a key exchange packet follows this packet.
     /// </summary>
     public bool FirstKexPacketFollows { get; }
 
@@ -174,9 +174,9 @@ internal sealed class KexInitMessage
 
         // Read and check message type byte
         var messageType = reader.ReadByte();
-        if (messageType != (byte)SshTransportMessageType.KexInit)
+        if (messageType != (byte)SshMessageType.KexInit)
         {
-            throw new ArgumentException($"Invalid message type for KEXINIT: expected {(byte)SshTransportMessageType.KexInit}, got {messageType}");
+            throw new ArgumentException($"Invalid message type for KEXINIT: expected {(byte)SshMessageType.KexInit}, got {messageType}");
         }
 
         // Read 16-byte cookie
@@ -230,26 +230,26 @@ internal sealed class KexInitMessage
     public byte[] ToBytes()
     {
         // Calculate total size needed
-        var estimatedSize = 1 + // Message type
-                            16 + // Cookie
-                            CalculateNameListSize(KexAlgorithms) +
-                            CalculateNameListSize(ServerHostKeyAlgorithms) +
-                            CalculateNameListSize(EncryptionAlgorithmsClientToServer) +
-                            CalculateNameListSize(EncryptionAlgorithmsServerToClient) +
-                            CalculateNameListSize(MacAlgorithmsClientToServer) +
-                            CalculateNameListSize(MacAlgorithmsServerToClient) +
-                            CalculateNameListSize(CompressionAlgorithmsClientToServer) +
-                            CalculateNameListSize(CompressionAlgorithmsServerToClient) +
-                            CalculateNameListSize(LanguagesClientToServer) +
-                            CalculateNameListSize(LanguagesServerToClient) +
-                            1 + // FirstKexPacketFollows
-                            4; // Reserved
+        var totalSize = 1 + // Message type
+                        16 + // Cookie
+                        CalculateNameListSize(KexAlgorithms) +
+                        CalculateNameListSize(ServerHostKeyAlgorithms) +
+                        CalculateNameListSize(EncryptionAlgorithmsClientToServer) +
+                        CalculateNameListSize(EncryptionAlgorithmsServerToClient) +
+                        CalculateNameListSize(MacAlgorithmsClientToServer) +
+                        CalculateNameListSize(MacAlgorithmsServerToClient) +
+                        CalculateNameListSize(CompressionAlgorithmsClientToServer) +
+                        CalculateNameListSize(CompressionAlgorithmsServerToClient) +
+                        CalculateNameListSize(LanguagesClientToServer) +
+                        CalculateNameListSize(LanguagesServerToClient) +
+                        1 + // FirstKexPacketFollows
+                        4; // Reserved
 
-        var buffer = new byte[estimatedSize];
+        var buffer = new byte[totalSize];
         var writer = new SshDataWriter(buffer);
 
         // Write KEXINIT message type
-        writer.WriteByte((byte)SshTransportMessageType.KexInit);
+        writer.WriteByte((byte)SshMessageType.KexInit);
 
         // Write 16-byte cookie
         writer.WriteRaw(Cookie);

@@ -26,12 +26,3 @@ internal enum SshMessageType : byte
     /// <summary>SSH_MSG_KEXDH_REPLY / SSH_MSG_KEX_ECDH_REPLY</summary>
     KexDhReply = 31,
 }
-
-/// <summary>
-/// Message numbers used by <see cref="KexInitMessage"/> (RFC 4253 §12).
-/// </summary>
-internal enum SshTransportMessageType : byte
-{
-    /// <summary>SSH_MSG_KEXINIT</summary>
-    KexInit = 20,
-}

@@ -125,11 +125,10 @@ internal sealed class SshPacketDecoder : IDisposable
         // For AEAD, only the 4-byte packet_length is read first
         // For non-AEAD, it's encrypted with the first block (for -etm, only the 4-byte packet_length is read, in clear)
 
-        byte[] firstBlock;
         byte[]? encryptedLength = null;
         int firstBlockSize = isAead || etm ? 4 : _blockSize;
 
-        firstBlock = new byte[firstBlockSize];
+        byte[] firstBlock = new byte[firstBlockSize];
 
         // Read encrypted length first (for ChaCha20-Poly1305, length is encrypted separately)
         await ReadExactAsync(stream, firstBlock, ct).ConfigureAwait(false);
@@ -169,8 +168,6 @@ internal sealed class SshPacketDecoder : IDisposable
         {
             throw new SshConnectionException("Packet length must be at least 1", SshDisconnectReason.ProtocolError);
         }
-
-        uint actualPayloadLength = wirePacketLength;
 
         // Calculate remaining bytes to read
         // For non-AEAD: packet_length (4 bytes) + packet_data + random padding + MAC
@@ -226,8 +223,8 @@ internal sealed class SshPacketDecoder : IDisposable
                 if (chacha != null)
                 {
                     // ChaCha20-Poly1305: pass only payload data
-                    var encryptedData = packetBuffer.AsSpan(4, (int)actualPayloadLength);
-                    var ciphertext = packetBuffer.AsSpan(4, (int)actualPayloadLength);
+                    var encryptedData = packetBuffer.AsSpan(4, (int)wirePacketLength);
+                    var plaintext = packetBuffer.AsSpan(4, (int)wirePacketLength);
                     var tag = receivedAuth.AsSpan();
 
                     // Create big-endian counter from the sequence number
@@ -235,7 +232,7 @@ internal sealed class SshPacketDecoder : IDisposable
                     BinaryHelpers.WriteUInt64BigEndian(counterBytes, _sequenceNumber);
 
                     // Use Decrypt() method that decrypts payload only
-                    if (!chacha.Decrypt(counterBytes, encryptedData, tag, ciphertext, encryptedLength))
+                    if (!chacha.Decrypt(counterBytes, encryptedData, tag, plaintext, encryptedLength))
                     {
                         throw new SshConnectionException("ChaCha20-Poly1305 authentication failed", SshDisconnectReason.MacError);
                     }
@@ -243,8 +240,8 @@ internal sealed class SshPacketDecoder : IDisposable
                 else
                 {
                     // Other AEAD (AES-GCM): use combined Decrypt, length is passed as AAD
-                    var encryptedData = packetBuffer.AsSpan(4, (int)actualPayloadLength);
-                    var ciphertext = packetBuffer.AsSpan(4, (int)actualPayloadLength);
+                    var encryptedData = packetBuffer.AsSpan(4, (int)wirePacketLength);
+                    var plaintext = packetBuffer.AsSpan(4, (int)wirePacketLength);
                     var tag = receivedAuth.AsSpan();
                     var lengthBytes = packetBuffer.AsSpan(0, 4);
 
@@ -256,7 +253,7 @@ internal sealed class SshPacketDecoder : IDisposable
                     BinaryHelpers.WriteUInt64BigEndian(nonce.AsSpan(4), counter + _aeadCounter);
                     _aeadCounter++;
 
-                    if (!_cipher.Decrypt(nonce, encryptedData, tag, ciphertext, lengthBytes))
+                    if (!_cipher.Decrypt(nonce, encryptedData, tag, plaintext, lengthBytes))
                     {
                         throw new SshConnectionException("AEAD authentication failed", SshDisconnectReason.MacError);
                     }
@@ -288,11 +285,11 @@ internal sealed class SshPacketDecoder : IDisposable
 
             // Parse packet structure (after decryption)
             // packetBuffer contains: packet_length (4) + packet_data
-            var dataReader = new SshDataReader(packetBuffer.AsSpan(4, (int)actualPayloadLength));
-            byte padding = dataReader.ReadByte();
+            var dataReader = new SshDataReader(packetBuffer.AsSpan(4, (int)wirePacketLength));
+            byte paddingLength = dataReader.ReadByte();
 
             // Payload is after padding_length and before random padding
-            int payloadLength = (int)actualPayloadLength - 1 - padding;
+            int payloadLength = (int)wirePacketLength - 1 - paddingLength;
 
             if (payloadLength < 0)
             {

@@ -248,9 +248,8 @@ internal sealed class SshPacketEncoder : IDisposable
                     // 2. Encrypt payload (padding_length + payload + padding)
                     // 3. Authentication tag is computed over encrypted data
 
-                    var counter = _sequenceNumber;
                     Span<byte> counterSpan = stackalloc byte[8];
-                    BinaryHelpers.WriteUInt64BigEndian(counterSpan, counter);
+                    BinaryHelpers.WriteUInt64BigEndian(counterSpan, _sequenceNumber);
 
                     // Cast to ChaCha20-Poly1305 for special handling
                     var chachaCipher = _cipher as ZaltaBex.Ciphers.ChaCha20Poly1305Cipher;
