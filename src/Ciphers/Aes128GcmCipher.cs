@@ -19,7 +19,7 @@ public sealed class Aes128GcmCipher : ICipherAlgorithm, IDisposable
     /// </summary>
     public Aes128GcmCipher(ReadOnlySpan<byte> key)
     {
-        if (key.Length != TagSize)
+        if (key.Length != 16)
             throw new ArgumentException("Key must be 16 bytes for AES-128", nameof(key));
 
         _aesGcm = new AesGcm(key);
@@ -33,7 +33,7 @@ public sealed class Aes128GcmCipher : ICipherAlgorithm, IDisposable
     /// <summary>
     /// Block size for alignment
     /// </summary>
-    public int BlockSize => TagSize;
+    public int BlockSize => 16;
 
     /// <summary>
     /// Whether this is an AEAD cipher

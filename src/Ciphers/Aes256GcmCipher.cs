@@ -33,7 +33,7 @@ public sealed class Aes256GcmCipher : ICipherAlgorithm, IDisposable
     /// <summary>
     /// Block size for alignment
     /// </summary>
-    public int BlockSize => TagSize;
+    public int BlockSize => 16;
 
     /// <summary>
     /// Whether this is an AEAD cipher

@@ -100,9 +100,9 @@ public sealed class ChaCha20Poly1305Cipher : ICipherAlgorithm, IDisposable
         Span<byte> zeroBlock = stackalloc byte[64];
         zeroBlock.Clear();
 
-        using (var chacha20_1 = new ChaCha20(_key2, fullNonce, 0))
+        using (var polyKeyCipher = new ChaCha20(_key2, fullNonce, 0))
         {
-            chacha20_1.Transform(zeroBlock, polyKeyBlock);
+            polyKeyCipher.Transform(zeroBlock, polyKeyBlock);
         }
 
         // Encrypt payload with K2 starting at block 1 after generating Poly1305 key
@@ -170,9 +170,9 @@ public sealed class ChaCha20Poly1305Cipher : ICipherAlgorithm, IDisposable
         zeroBlock.Clear();
 
         // First verify authentication using K2 at block 0
-        using (var chacha20_1 = new ChaCha20(_key2, fullNonce, 0))
+        using (var polyKeyCipher = new ChaCha20(_key2, fullNonce, 0))
         {
-            chacha20_1.Transform(zeroBlock, polyKeyBlock);
+            polyKeyCipher.Transform(zeroBlock, polyKeyBlock);
 
             using (var poly1305 = new Poly1305(polyKeyBlock.Slice(0, 32)))
             {
@@ -198,15 +198,10 @@ public sealed class ChaCha20Poly1305Cipher : ICipherAlgorithm, IDisposable
             }
 
             // Authentication succeeded, decrypt with K2 starting at block 1
-            var decryptor = new ChaCha20(_key2, fullNonce, counter: 1);
-            try
+            using (var decryptor = new ChaCha20(_key2, fullNonce, counter: 1))
             {
                 decryptor.Transform(ciphertext, plaintext);
                 return true;
-            }
-            finally
-            {
-                decryptor?.Dispose();
             }
         }
     }

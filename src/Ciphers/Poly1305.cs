@@ -5,8 +5,6 @@ namespace ZaltaBex.Ciphers;
 
 public sealed class Poly1305 : IDisposable
 {
-    private const ulong Prime = 0x3FFFFFFFB;
-
     private readonly uint[] _r = new uint[5];
     private readonly uint[] _h = new uint[5];
     private readonly uint[] _pad = new uint[4];
@@ -80,34 +78,34 @@ public sealed class Poly1305 : IDisposable
             ProcessBlock(_buffer.AsSpan(0, _bufferPos), true);
         }
 
-        uint h0 = 0;
+        uint c = 0;
 
-        h0 = _h[0] >> 26; _h[0] &= 0x3FFFFFFu; _h[1] += h0;
-        h0 = _h[1] >> 26; _h[1] &= 0x3FFFFFFu; _h[2] += h0;
-        h0 = _h[2] >> 26; _h[2] &= 0x3FFFFFFu; _h[3] += h0;
-        h0 = _h[3] >> 26; _h[3] &= 0x3FFFFFFu; _h[4] += h0;
-        h0 = _h[4] >> 26; _h[4] &= 0x3FFFFFFu; _h[0] += h0 * 5;
-        h0 = _h[0] >> 26; _h[0] &= 0x3FFFFFFu; _h[1] += h0;
+        c = _h[0] >> 26; _h[0] &= 0x3FFFFFFu; _h[1] += c;
+        c = _h[1] >> 26; _h[1] &= 0x3FFFFFFu; _h[2] += c;
+        c = _h[2] >> 26; _h[2] &= 0x3FFFFFFu; _h[3] += c;
+        c = _h[3] >> 26; _h[3] &= 0x3FFFFFFu; _h[4] += c;
+        c = _h[4] >> 26; _h[4] &= 0x3FFFFFFu; _h[0] += c * 5;
+        c = _h[0] >> 26; _h[0] &= 0x3FFFFFFu; _h[1] += c;
 
         var hash = new uint[5];
-        h0 = 5;
+        c = 5;
         for (var i = 0; i < 5; i++)
         {
-            h0 += _h[i];
-            hash[i] = h0 & 0x3FFFFFFu;
-            h0 >>= 26;
+            c += _h[i];
+            hash[i] = c & 0x3FFFFFFu;
+            c >>= 26;
         }
 
-        var carry = h0 - 1;
+        var mask = c - 1;
         for (var i = 0; i < 5; i++)
         {
-            hash[i] ^= (hash[i] ^ _h[i]) & carry;
+            hash[i] ^= (hash[i] ^ _h[i]) & mask;
         }
 
-        var h0Word = hash[0] | ((uint)hash[1] << 26);
-        var h1Word = (hash[1] >> 6) | ((uint)hash[2] << 20);
-        var h2Word = (hash[2] >> 12) | ((uint)hash[3] << 14);
-        var h3Word = (hash[3] >> 18) | ((uint)hash[4] << 8);
+        var h0Word = hash[0] | (hash[1] << 26);
+        var h1Word = (hash[1] >> 6) | (hash[2] << 20);
+        var h2Word = (hash[2] >> 12) | (hash[3] << 14);
+        var h3Word = (hash[3] >> 18) | (hash[4] << 8);
 
         ulong f = (ulong)h0Word + _pad[0];
         h0Word = (uint)f;

@@ -52,17 +52,15 @@ public sealed class RsaSha256HostKey : IHostKeyAlgorithm
         _rsa?.Dispose();
         _rsa = RSA.Create();
 
-        int bytesRead;
-
         try
         {
             if (passphrase != null)
             {
-                _rsa.ImportEncryptedPkcs8PrivateKey(passphrase, privateKeyData, out bytesRead);
+                _rsa.ImportEncryptedPkcs8PrivateKey(passphrase, privateKeyData, out _);
             }
             else
             {
-                _rsa.ImportPkcs8PrivateKey(privateKeyData, out bytesRead);
+                _rsa.ImportPkcs8PrivateKey(privateKeyData, out _);
             }
 
             _hasPrivateKey = true;
@@ -72,7 +70,7 @@ public sealed class RsaSha256HostKey : IHostKeyAlgorithm
             // Try other formats or throw
             try
             {
-                _rsa.ImportRSAPrivateKey(privateKeyData, out bytesRead);
+                _rsa.ImportRSAPrivateKey(privateKeyData, out _);
                 _hasPrivateKey = true;
             }
             catch
@@ -213,17 +211,15 @@ public sealed class RsaSha512HostKey : IHostKeyAlgorithm
         _rsa?.Dispose();
         _rsa = RSA.Create();
 
-        int bytesRead;
-
         try
         {
             if (passphrase != null)
             {
-                _rsa.ImportEncryptedPkcs8PrivateKey(passphrase, privateKeyData, out bytesRead);
+                _rsa.ImportEncryptedPkcs8PrivateKey(passphrase, privateKeyData, out _);
             }
             else
             {
-                _rsa.ImportPkcs8PrivateKey(privateKeyData, out bytesRead);
+                _rsa.ImportPkcs8PrivateKey(privateKeyData, out _);
             }
 
             _hasPrivateKey = true;
@@ -232,7 +228,7 @@ public sealed class RsaSha512HostKey : IHostKeyAlgorithm
         {
             try
             {
-                _rsa.ImportRSAPrivateKey(privateKeyData, out bytesRead);
+                _rsa.ImportRSAPrivateKey(privateKeyData, out _);
                 _hasPrivateKey = true;
             }
             catch

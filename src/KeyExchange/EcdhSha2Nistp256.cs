@@ -41,8 +41,8 @@ public sealed class EcdhSha2Nistp256 : IKeyExchangeAlgorithm
         publicKey[0] = 0x04;
 
         // Ensure X and Y are 32 bytes each (pad with zeros if needed)
-        var xBytes = EnsureLength(parameters.Q.X!, 32);
-        var yBytes = EnsureLength(parameters.Q.Y!, 32);
+        var xBytes = EnsureLength(parameters.Q.X, 32);
+        var yBytes = EnsureLength(parameters.Q.Y, 32);
 
         xBytes.CopyTo(publicKey.AsSpan(1, 32));
         yBytes.CopyTo(publicKey.AsSpan(33, 32));
@@ -76,9 +76,7 @@ public sealed class EcdhSha2Nistp256 : IKeyExchangeAlgorithm
 
         using var peerEcdh = ECDiffieHellman.Create(peerParams);
 
-        var sharedSecretRaw = _ecdh.DeriveRawSecretAgreement(peerEcdh.PublicKey);
-
-        var sharedSecret = sharedSecretRaw;
+        var sharedSecret = _ecdh.DeriveRawSecretAgreement(peerEcdh.PublicKey);
 
         // Check for zero shared secret
         var isZero = true;

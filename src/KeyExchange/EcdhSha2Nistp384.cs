@@ -86,8 +86,7 @@ public sealed class EcdhSha2Nistp384 : IKeyExchangeAlgorithm
         // .NET returns big-endian, BigInteger expects little-endian here
         Array.Reverse(sharedSecret);
 
-        var mpint = SshBinaryHelpers.EncodeMpInt(new BigInteger(sharedSecret, isUnsigned: true));
-        return mpint;
+        return SshBinaryHelpers.EncodeMpInt(new BigInteger(sharedSecret, isUnsigned: true));
     }
 
     public byte[] ComputeExchangeHash(ExchangeHashData data)

@@ -61,7 +61,7 @@ internal static class Ed25519Operations
         byte[] r;
         using (var sha512 = SHA512.Create())
         {
-            sha512.TransformBlock(nonce, 0, 32, null!, 0);
+            sha512.TransformBlock(nonce, 0, 32, null, 0);
             sha512.TransformFinalBlock(message.ToArray(), 0, message.Length);
             r = sha512.Hash!;
         }
@@ -79,8 +79,8 @@ internal static class Ed25519Operations
         byte[] k;
         using (var sha512 = SHA512.Create())
         {
-            sha512.TransformBlock(rEncoded, 0, 32, null!, 0);
-            sha512.TransformBlock(publicKey, 0, 32, null!, 0);
+            sha512.TransformBlock(rEncoded, 0, 32, null, 0);
+            sha512.TransformBlock(publicKey, 0, 32, null, 0);
             sha512.TransformFinalBlock(message.ToArray(), 0, message.Length);
             k = sha512.Hash!;
         }
