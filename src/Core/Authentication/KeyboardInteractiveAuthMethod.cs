@@ -44,12 +44,7 @@ public sealed class KeyboardInteractiveAuthMethod : IAuthenticationMethod
     /// <exception cref="ArgumentException">Thrown when username or serviceName is null or empty.</exception>
     public async ValueTask<AuthMethodResult> AuthenticateAsync(ISshTransport transport, string username, string serviceName, CancellationToken ct)
     {
-        if (transport == null)
-            throw new ArgumentNullException(nameof(transport));
-        if (string.IsNullOrEmpty(username))
-            throw new ArgumentException("Username cannot be null or empty", nameof(username));
-        if (string.IsNullOrEmpty(serviceName))
-            throw new ArgumentException("Service name cannot be null or empty", nameof(serviceName));
+        UserAuthReply.CheckArguments(transport, username, serviceName);
 
         // Send SSH_MSG_USERAUTH_REQUEST with method-name "keyboard-interactive"
         var request = new byte[5 + System.Text.Encoding.UTF8.GetByteCount(username) + 4 + serviceName.Length + 4 + 20 + 4 + 4]; // message type + strings + lengths
